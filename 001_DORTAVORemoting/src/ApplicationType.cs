@@ -1,0 +1,11 @@
+namespace DORTAVO.Remoting
+{
+    /// <summary>
+    /// アプリケーションの種類
+    /// </summary>
+    public enum ApplicationType
+    {
+        Client,
+        Service,
+    }
+}

@@ -1,0 +1,15 @@
+namespace DORTAVO.Installer.Remoting
+{
+    /// <summary>
+    /// ファイル操作時の状態を表すEnum
+    /// </summary>
+    public enum FileStatus
+    {
+        Success = 0,
+        Exist = 1,
+        NotExist = 2,
+        InUse = 3,
+        NoPermission = 4,
+        Unknown = 5
+    }
+}
