@@ -201,15 +201,15 @@ namespace DORTAVO.Installer.Core
 			}
 			catch (DirectoryNotFoundException)
 			{
-				return DirectoryStatus.NotFound;
+				return DirectoryStatus.NotExist;
 			}
 			catch (UnauthorizedAccessException)
 			{
-				return DirectoryStatus.ApplicationError;
+				return DirectoryStatus.NoPermission;
 			}
 			catch (IOException)
 			{
-				return DirectoryStatus.IOError;
+				return DirectoryStatus.InUse;
 			}
 		}
 
@@ -222,7 +222,7 @@ namespace DORTAVO.Installer.Core
 		{
 			if (!Directory.Exists(TargetPath))
 			{
-				return DirectoryStatus.NotFound; 
+				return DirectoryStatus.NotExist; 
 			}
 
 			try
@@ -232,15 +232,15 @@ namespace DORTAVO.Installer.Core
 			}
 			catch (IOException)
 			{
-				return DirectoryStatus.IOError;
+				return DirectoryStatus.InUse;
 			}
 			catch (System.Security.SecurityException)
 			{
-				return DirectoryStatus.ApplicationError;
+				return DirectoryStatus.NoPermission;
 			}
 			catch (Exception)
 			{
-				return DirectoryStatus.UnknownErrorOccured;
+				return DirectoryStatus.Unknown;
 			}
 		}
 
@@ -259,7 +259,7 @@ namespace DORTAVO.Installer.Core
 			}
 			catch
 			{
-				return DirectoryStatus.UnknownErrorOccured;
+				return DirectoryStatus.Unknown;
 			}
 		}
 
@@ -279,23 +279,23 @@ namespace DORTAVO.Installer.Core
 			}
 			catch (FileNotFoundException)
 			{
-				return FileStatus.NotFound;
+				return FileStatus.NotExist;
 			}
 			catch (DirectoryNotFoundException)
 			{
-				return FileStatus.NotFound;
+				return FileStatus.NotExist;
 			}
 			catch (IOException)
 			{
-				return FileStatus.IOError;
+				return FileStatus.InUse;
 			}
 			catch (UnauthorizedAccessException)
 			{
-				return FileStatus.ApplicationError;
+				return FileStatus.NoPermission;
 			}
 			catch (Exception)
 			{
-				return FileStatus.UnknownErrorOccured;
+				return FileStatus.Unknown;
 			}
 		}
 
@@ -314,23 +314,23 @@ namespace DORTAVO.Installer.Core
 			}
 			catch (FileNotFoundException)
 			{
-				return FileStatus.NotFound;
+				return FileStatus.NotExist;
 			}
 			catch (DirectoryNotFoundException)
 			{
-				return FileStatus.NotFound;
+				return FileStatus.NotExist;
 			}
 			catch (IOException)
 			{
-				return FileStatus.IOError;
+				return FileStatus.InUse;
 			}
 			catch (UnauthorizedAccessException)
 			{
-				return FileStatus.ApplicationError;
+				return FileStatus.NoPermission;
 			}
 			catch (Exception)
 			{
-				return FileStatus.UnknownErrorOccured;
+				return FileStatus.Unknown;
 			}
 		}
 
@@ -354,19 +354,19 @@ namespace DORTAVO.Installer.Core
 			}
 			catch (IOException)
 			{
-				return FileStatus.IOError;
+				return FileStatus.InUse;
 			}
 			catch (System.Security.SecurityException)
 			{
-				return FileStatus.ApplicationError;
+				return FileStatus.NoPermission;
 			}
 			catch (UnauthorizedAccessException)
 			{
-				return FileStatus.ApplicationError;
+				return FileStatus.NoPermission;
 			}
 			catch (Exception)
 			{
-				return FileStatus.UnknownErrorOccured;
+				return FileStatus.Unknown;
 			}
 		}
 
@@ -431,11 +431,11 @@ namespace DORTAVO.Installer.Core
 			}
 			catch (System.ArgumentException)
 			{
-				return RegistryStatus.NotFound;
+				return RegistryStatus.NotExist;
 			}
 			catch (Exception)
 			{
-				return RegistryStatus.UnknownErrorOccured;
+				return RegistryStatus.Unknown;
 			}
 		}
 
@@ -463,11 +463,11 @@ namespace DORTAVO.Installer.Core
 			}
 			catch (System.ArgumentException)
 			{
-				return RegistryStatus.NotFound;
+				return RegistryStatus.NotExist;
 			}
 			catch (Exception)
 			{
-				return RegistryStatus.UnknownErrorOccured;
+				return RegistryStatus.Unknown;
 			}
 		}
 
@@ -495,11 +495,11 @@ namespace DORTAVO.Installer.Core
 			}
 			catch (System.ArgumentException)
 			{
-				return RegistryStatus.NotFound;
+				return RegistryStatus.NotExist;
 			}
 			catch (Exception)
 			{
-				return RegistryStatus.UnknownErrorOccured;
+				return RegistryStatus.Unknown;
 			}
 		}
 

@@ -872,7 +872,7 @@ namespace DORTAVO.Installer.InstallService
 
                     // Only DWord values are flagged to SetKeyValue. Every other type goes through
                     // with the flag false.
-                    if (registry.RVType == RVType.DWord)
+                    if (registry.RVType == RVType.DWORD)
                     {
                         isMemb = true;
                     }

@@ -6,12 +6,13 @@ using System.IO;
 using System.Diagnostics;
 using System.Threading;
 using Common = DORTAVO.Common;
-using Remoting = DORTAVO.Installer.Remoting;
 using InstallService = DORTAVO.Installer.InstallService;
 using InstallErrorCode = DORTAVO.Installer.InstallErrorCode;
 
 namespace DORTAVO.Windows.Forms
 {
+	using Remoting = DORTAVO.Installer.Remoting;
+
 	/// <summary>
 	/// SetupLogicForm에 대한 요약 설명입니다.
 	/// </summary>

@@ -698,7 +698,7 @@ namespace DORTAVO.Installer.InstallService
             {
 
                 // 文字列
-                case RVType.STRING:
+                case RVType.String:
                     key.SetValue(rs.Name, rs.Data);
                     break;
                 // 整数
@@ -710,17 +710,17 @@ namespace DORTAVO.Installer.InstallService
                     key.SetValue(rs.Name, dData[0] + dData[1]);
                     break;
                 // 展開可能な文字列
-                case RVType.EXPAND_SZ:
+                case RVType.ExpandString:
                     key.SetValue(rs.Name, rs.Data);
                     break;
                 // バイナリフォーマットの文字列
-                case RVType.BINARY:
+                case RVType.Binary:
                     // Every type, including BINARY and MULTI_SZ, is stored from the same Data, so
                     // only DWORD is converted.
                     key.SetValue(rs.Name, rs.Data);
                     break;
                 // ＮＵＬＬで終わる配列
-                case RVType.MULTI_SZ:
+                case RVType.MultiString:
                     key.SetValue(rs.Name, rs.Data);
                     break;
                 // その他
