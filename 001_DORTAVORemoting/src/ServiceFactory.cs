@@ -74,7 +74,7 @@ namespace DORTAVO.Remoting
         public IRemoteService GetRemoteService()
         {
             System.Int32 RemotePort = 0;
-            String RemotePortFilePath = String.Format("{0}\\Contoso\\RemotePort.bl", System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+            String RemotePortFilePath = String.Format("{0}\\SampleVendor\\RemotePort.bl", System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
 
             /* リモートポート設定ファイルが存在しません */
             if (!System.IO.File.Exists(RemotePortFilePath))

@@ -28,7 +28,7 @@ namespace DORTAVO.Installer.Remoting
         public ISetupRemoteSerivce GetRemoteService()
         {
             int port = 0;
-            string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Elvinex\Setup\RemotePort.bl");
+            string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"SampleVendor\Setup\RemotePort.bl");
 
             if (System.IO.File.Exists(path) == false)
             {

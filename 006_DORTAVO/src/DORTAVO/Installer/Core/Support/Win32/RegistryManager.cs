@@ -102,7 +102,7 @@ namespace DORTAVO.Installer.Core.Support.Win32
 			Boolean Overwrite)
 		{
 			{
-				RegistryKey rKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\" + RegistryRootName, Overwrite);
+				RegistryKey rKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\" + RegistryRootName, Overwrite) ?? throw new ArgumentException(RegistryRootName);
 
 				if (UpdateType == 0) //ExeID
 				{
@@ -189,7 +189,7 @@ namespace DORTAVO.Installer.Core.Support.Win32
 			Boolean Overwrite)
 		{
 			{
-				RegistryKey rKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\" + RegistryRootName, Overwrite);
+				RegistryKey rKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\" + RegistryRootName, Overwrite) ?? throw new ArgumentException(RegistryRootName);
 				rKey.SetValue(@"ErrorCode", ErrorCode);
 				rKey.SetValue(@"ErrorMessage", ErrorMessage);
 				rKey.SetValue(@"PackageCode", PackageCode);

@@ -1,0 +1,73 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// Finds the built programs of this tree and starts them under Mono, as a user would.
+    /// </summary>
+    public static class Programs
+    {
+        private static readonly DirectoryInfo output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+
+        /// <summary>Root of the source tree (the test runs from tests/Backend.Tests/bin/&lt;configuration&gt;/net48).</summary>
+        public static readonly string Root = output.Parent.Parent.Parent.Parent.Parent.FullName;
+
+        public static readonly string PortFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SampleVendor");
+
+        public static readonly string SetupPortFile = Path.Combine(PortFolder, "Setup", "RemotePort.bl");
+
+        /// <summary>Full path of a built program: &lt;part&gt;/bin/&lt;configuration&gt;/net48/&lt;file&gt;.</summary>
+        public static string Built(string part, string file)
+        {
+            return Path.Combine(Root, part, "bin", output.Parent.Name, "net48", file);
+        }
+
+        public static Process Start(string program, string arguments = "", string workingDirectory = null)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + program + "\" " + arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(program),
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            Process process = Process.Start(info);
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        /// <summary>Starts SetupLogic_Core.exe and waits until it has written its port file.</summary>
+        public static Process StartSetupLogicCore()
+        {
+            File.Delete(SetupPortFile);
+            Process process = Start(Built("006_DORTAVO", "SetupLogic_Core.exe"));
+            WaitFor(() => File.Exists(SetupPortFile) && new FileInfo(SetupPortFile).Length > 0, "the SetupLogic_Core port file");
+            return process;
+        }
+
+        public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end) { throw new TimeoutException("waited in vain for " + what); }
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Writes an executable shell script that appends a line to a mark file.</summary>
+        public static void WriteMarkScript(string path, string markFile)
+        {
+            File.WriteAllText(path, "#!/bin/sh\nsleep 1\necho ran >> '" + markFile + "'\n");
+            Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+        }
+    }
+}

@@ -1,0 +1,164 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using DORTAVO.Installer.Remoting;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>Keeps one SetupLogic_Core.exe running for the service tests and ends it afterwards.</summary>
+    public sealed class SetupLogicCoreProcess : IDisposable
+    {
+        public readonly Process Process = Programs.StartSetupLogicCore();
+
+        public void Dispose()
+        {
+            if (!Process.HasExited) { Process.Kill(); }
+            Process.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// SetupLogic_Core.exe (006) as Setup.exe reaches it: through 004's ServiceFactory and the port
+    /// file the service writes.
+    /// </summary>
+    public class SetupLogicCoreTests : IClassFixture<SetupLogicCoreProcess>, IDisposable
+    {
+        private readonly ISetupRemoteSerivce service = ServiceFactory.GetInstance().GetRemoteService();
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "core" + Guid.NewGuid().ToString("N"));
+        private readonly string root = "BackendTests\\Core" + Guid.NewGuid().ToString("N");
+
+        public SetupLogicCoreTests(SetupLogicCoreProcess core)
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\" + root, false);
+            if (Directory.Exists(folder)) { new DirectoryInfo(folder).Delete(true); }
+        }
+
+        private string In(string name)
+        {
+            return Path.Combine(folder, name);
+        }
+
+        /// <summary>Writes the product key's values and closes it, so that the service sees them.</summary>
+        private void Product(string installDirectory, string startAppName)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\" + root))
+            {
+                key.SetValue("InstallDirectory", installDirectory);
+                if (startAppName == null) { key.DeleteValue("StartAppName", false); }
+                else { key.SetValue("StartAppName", startAppName); }
+            }
+        }
+
+        [Fact]
+        public void FilesAndFoldersAreCreatedCopiedMovedAndDeleted()
+        {
+            Assert.Equal(DirectoryStatus.Success, service.CreateDirectory(In("a\\b")));
+            Assert.True(Directory.Exists(In("a/b")));
+            File.WriteAllText(In("new.txt"), "new");
+            File.WriteAllText(In("a/b/old.txt"), "old");
+
+            Assert.Equal(FileStatus.InUse, service.CopyFile(In("new.txt"), In("a\\b\\old.txt"), false));
+            Assert.Equal("old", File.ReadAllText(In("a/b/old.txt")));
+            Assert.Equal(FileStatus.Success, service.CopyFile(In("new.txt"), In("a\\b\\old.txt"), true));
+            Assert.Equal("new", File.ReadAllText(In("a/b/old.txt")));
+
+            Assert.Equal(FileStatus.Success, service.MoveFile(In("new.txt"), In("a\\moved.txt")));
+            Assert.False(File.Exists(In("new.txt")));
+            Assert.Equal("new", File.ReadAllText(In("a/moved.txt")));
+
+            Assert.Equal(FileStatus.Success, service.DeleteFile(In("a\\moved.txt")));
+            Assert.False(File.Exists(In("a/moved.txt")));
+
+            Directory.CreateDirectory(In("c"));
+            Assert.Equal(DirectoryStatus.Success, service.SetDirectoryAttribute(In("a"), In("c")));
+
+            new FileInfo(In("a/b/old.txt")).Attributes = FileAttributes.ReadOnly;
+            Assert.Equal(DirectoryStatus.Success, service.DeleteDirectory(In("a")));
+            Assert.False(Directory.Exists(In("a")));
+        }
+
+        [Fact]
+        public void MissingSourcesAndFoldersGiveTheirStatus()
+        {
+            Assert.Equal(FileStatus.NotExist, service.CopyFile(In("none.txt"), In("copy.txt"), true));
+            Assert.Equal(FileStatus.NotExist, service.MoveFile(In("none.txt"), In("moved.txt")));
+            Assert.Equal(FileStatus.Success, service.DeleteFile(In("none.txt")));
+            Assert.Equal(DirectoryStatus.NotExist, service.DeleteDirectory(In("none")));
+            Assert.Equal(DirectoryStatus.Unknown, service.SetDirectoryAttribute(In("none"), folder));
+        }
+
+        [Fact]
+        public void ProductPathsAreReadFromTheProductKey()
+        {
+            Product("/opt/product", "PMC.exe");
+            Assert.Equal("/opt/product", service.GetProductRootPath("SOFTWARE\\" + root));
+            Assert.Equal("/opt/product\\PMC.exe", service.GetPMCProcessPath("SOFTWARE\\" + root));
+
+            Product("/opt/product\\", "PMC.exe");
+            Assert.Equal("/opt/product\\PMC.exe", service.GetPMCProcessPath("SOFTWARE\\" + root));
+
+            Product("/opt/product", null);
+            Assert.Equal("", service.GetPMCProcessPath("SOFTWARE\\" + root));
+            Assert.Equal("", service.GetProductRootPath("SOFTWARE\\" + root + "\\none"));
+            Assert.Equal("", service.GetPMCProcessPath("SOFTWARE\\" + root + "\\none"));
+        }
+
+        [Fact]
+        public void RegistryValuesVersionAndInstallerLogAreWritten()
+        {
+            Product("/opt/product", null);
+            string sub = "SOFTWARE\\" + root + "\\Settings";
+
+            Assert.Equal(RegistryStatus.Success, service.SetKeyValue(sub, "Name", "first", false, false));
+            Assert.Equal(RegistryStatus.Success, service.SetKeyValue(sub, "Name", "second", false, false));
+            Assert.Equal(RegistryStatus.Success, service.SetKeyValue(sub, "Count", "42", true, true));
+            Assert.Equal(RegistryStatus.Success, service.SetUpdateVersion(root, "3.0", 0, null, 1, true));
+            Assert.Equal(RegistryStatus.Success, service.SetInstallerLog(root, 12, "failed", "PKG", true));
+
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(sub))
+            {
+                Assert.Equal("first", key.GetValue("Name"));
+                Assert.Equal(42, key.GetValue("Count"));
+            }
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + root))
+            {
+                Assert.Equal(new object[] { "3.0", 1, 12, "failed", "PKG" },
+                    new[] { key.GetValue("CurrentVersion"), key.GetValue("CommonPatchStopFlag"), key.GetValue("ErrorCode"), key.GetValue("ErrorMessage"), key.GetValue("PackageCode") });
+            }
+
+            Assert.Equal(RegistryStatus.NotExist, service.SetUpdateVersion(root + "\\none", "3.0", 0, null, 0, true));
+            Assert.Equal(RegistryStatus.NotExist, service.SetInstallerLog(root + "\\none", 0, "", "", true));
+        }
+
+        [Fact]
+        public void RunProcessAsServiceWaitsForTheProgram()
+        {
+            Programs.WriteMarkScript(In("run.sh"), In("mark"));
+
+            Assert.Equal(0, service.RunProcessAsService(In("run.sh")));
+            Assert.Equal("ran\n", File.ReadAllText(In("mark")));
+            Assert.Equal(2, service.RunProcessAsService(In("none.sh")));
+        }
+    }
+
+    public class SetupLogicCoreTerminateTests
+    {
+        [Fact]
+        public void TerminateProcessEndsTheService()
+        {
+            Process core = Programs.StartSetupLogicCore();
+
+            Assert.Equal(0, ServiceFactory.GetInstance().GetRemoteService().TerminateProcess());
+
+            Assert.True(core.WaitForExit(30000));
+            Assert.Equal(0, core.ExitCode);
+        }
+    }
+}
