@@ -12,7 +12,7 @@ namespace Backend.Tests
     /// </summary>
     public class InstallHeaderTests : IDisposable
     {
-        private readonly string root = "BackendTests\\Header" + Guid.NewGuid().ToString("N");
+        private readonly string root = "BackendTestsHeader" + Guid.NewGuid().ToString("N");
         private readonly string folder = Path.Combine(Path.GetTempPath(), "header" + Guid.NewGuid().ToString("N"));
 
         public InstallHeaderTests()

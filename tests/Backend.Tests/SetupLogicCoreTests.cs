@@ -1,13 +1,20 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using DORTAVO.Installer.Remoting;
 using Microsoft.Win32;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace Backend.Tests
 {
-    /// <summary>Keeps one SetupLogic_Core.exe running for the service tests and ends it afterwards.</summary>
+    /// <summary>
+    /// One SetupLogic_Core.exe for all the service tests: 004's ServiceFactory keeps its proxy, and
+    /// Mono's TCP channel its pooled connection, so a restarted service would meet a closed one.
+    /// </summary>
     public sealed class SetupLogicCoreProcess : IDisposable
     {
         public readonly Process Process = Programs.StartSetupLogicCore();
@@ -19,18 +26,31 @@ namespace Backend.Tests
         }
     }
 
+    /// <summary>Runs a class's tests in the order they are written.</summary>
+    public class WrittenOrder : ITestCaseOrderer
+    {
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
+        {
+            return testCases.OrderBy(test => ((ReflectionMethodInfo)test.TestMethod.Method).MethodInfo.MetadataToken);
+        }
+    }
+
     /// <summary>
     /// SetupLogic_Core.exe (006) as Setup.exe reaches it: through 004's ServiceFactory and the port
     /// file the service writes.
     /// </summary>
+    [TestCaseOrderer("Backend.Tests.WrittenOrder", "Backend.Tests")]
     public class SetupLogicCoreTests : IClassFixture<SetupLogicCoreProcess>, IDisposable
     {
         private readonly ISetupRemoteSerivce service = ServiceFactory.GetInstance().GetRemoteService();
         private readonly string folder = Path.Combine(Path.GetTempPath(), "core" + Guid.NewGuid().ToString("N"));
-        private readonly string root = "BackendTests\\Core" + Guid.NewGuid().ToString("N");
+        private readonly string root = "BackendTestsCore" + Guid.NewGuid().ToString("N");
+
+        private readonly SetupLogicCoreProcess core;
 
         public SetupLogicCoreTests(SetupLogicCoreProcess core)
         {
+            this.core = core;
             Directory.CreateDirectory(folder);
         }
 
@@ -146,19 +166,15 @@ namespace Backend.Tests
             Assert.Equal("ran\n", File.ReadAllText(In("mark")));
             Assert.Equal(2, service.RunProcessAsService(In("none.sh")));
         }
-    }
 
-    public class SetupLogicCoreTerminateTests
-    {
+        /// <summary>Last, since it ends the service the other tests use.</summary>
         [Fact]
         public void TerminateProcessEndsTheService()
         {
-            Process core = Programs.StartSetupLogicCore();
+            Assert.Equal(0, service.TerminateProcess());
 
-            Assert.Equal(0, ServiceFactory.GetInstance().GetRemoteService().TerminateProcess());
-
-            Assert.True(core.WaitForExit(30000));
-            Assert.Equal(0, core.ExitCode);
+            Assert.True(core.Process.WaitForExit(30000));
+            Assert.Equal(0, core.Process.ExitCode);
         }
     }
 }
