@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -28,20 +29,41 @@ namespace Backend.Tests
             return Path.Combine(Root, part, "bin", output.Parent.Name, "net48", file);
         }
 
+        /// <summary>Starts a program under Mono; its output is read and dropped.</summary>
         public static Process Start(string program, string arguments = "", string workingDirectory = null)
+        {
+            Process process = Process.Start(Info(program, arguments, workingDirectory));
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        /// <summary>Runs a console program under Mono to its end and returns what it wrote.</summary>
+        public static string Run(string program, string arguments, out int exitCode)
+        {
+            using (Process process = Process.Start(Info(program, arguments, null)))
+            {
+                process.BeginErrorReadLine();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                exitCode = process.ExitCode;
+                return output;
+            }
+        }
+
+        private static ProcessStartInfo Info(string program, string arguments, string workingDirectory)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + program + "\" " + arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8,
                 WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(program),
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            Process process = Process.Start(info);
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return process;
+            info.EnvironmentVariables["LANG"] = "C.UTF-8";
+            return info;
         }
 
         /// <summary>Starts SetupLogic_Core.exe and waits until it has written its port file.</summary>
