@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Remoting;
 using DORTAVO.Installer.Remoting;
 using Microsoft.Win32;
 using Xunit;
@@ -171,7 +172,14 @@ namespace Backend.Tests
         [Fact]
         public void TerminateProcessEndsTheService()
         {
-            Assert.Equal(0, service.TerminateProcess());
+            try
+            {
+                Assert.Equal(0, service.TerminateProcess());
+            }
+            catch (RemotingException)
+            {
+                // The service may end before its answer is sent; Setup.exe ignores this too.
+            }
 
             Assert.True(core.Process.WaitForExit(30000));
             Assert.Equal(0, core.Process.ExitCode);
