@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Xml.Serialization;
 using DORTAVO.Data;
 using DORTAVO.DbPatch.IO;
@@ -86,14 +87,14 @@ namespace Backend.Tests
         }
 
         /// <summary>A package with D entries, and the token the PMC stand-in gives for its product.</summary>
-        private Package DatabasePackage(string productCode, params string[] databaseFiles)
+        private Package DatabasePackage(string productCode, LocalDBEncryptionInfo[] keys, params string[] databaseFiles)
         {
             Package package = new Package("008_DORTAVO");
             package.Header.ProductCode = productCode;
             package.Header.ServiceCode = "S01";
             package.Files(Array.ConvertAll(databaseFiles, file => Package.Entry(file, "D")));
             string connection = "Server=127.0.0.1," + standIns.SqlPort + ";User ID=sa;Password=x;Encrypt=false";
-            LocalConnectionInfo info = new LocalConnectionInfo("local", LocalCryptoSecurity.Encrypt(connection, Ticket + CompanyCode + CompanyName), "1", "local", "S01", new LocalDBEncryptionInfo[0]);
+            LocalConnectionInfo info = new LocalConnectionInfo("local", LocalCryptoSecurity.Encrypt(connection, Ticket + CompanyCode + CompanyName), "1", "local", "S01", keys);
             LocalAccessToken token = new LocalAccessToken(true, Ticket, new LocalCompanyInfo { CompanyCode = CompanyCode, CompanyName = CompanyName },
                 new LocalProductInfo(productCode, "Sample", "", new[] { new LocalRemoteServiceInfo("local", "127.0.0.1", 0, "tcp", "local", "S01", false, new[] { info }) }, new LocalRoleInfo[0], new LocalSoftwareInfo[0]));
             using (FileStream stream = File.Create(Path.Combine(standIns.Folder, productCode + ".xml")))
@@ -101,6 +102,20 @@ namespace Backend.Tests
                 new XmlSerializer(typeof(LocalAccessToken)).Serialize(stream, token);
             }
             return package;
+        }
+
+        /// <summary>Writes the encrypted schema file of a table with an int key and two text columns.</summary>
+        private static void PutSchema(Package package, string table, string key, string first, string second, bool secondEncrypted)
+        {
+            TableSchema schema = new TableSchema(table, table, new List<ColumnSchema>
+            {
+                new ColumnSchema { m_columnIndex = 0, m_columnID = "[" + key + "]", m_columnName = key, m_columntype = "Int32", m_isPrimaryKey = true },
+                new ColumnSchema { m_columnIndex = 1, m_columnID = "[" + first + "]", m_columnName = first, m_columntype = "String" },
+                new ColumnSchema { m_columnIndex = 2, m_columnID = "[" + second + "]", m_columnName = second, m_columntype = "String", m_isEncrypted = secondEncrypted },
+            });
+            TableSchema.Serialize(out MemoryStream stream, schema);
+            Directory.CreateDirectory(Path.Combine(package.Root, table));
+            File.WriteAllBytes(Path.Combine(package.Root, table, table + ".bl"), TableSchemaCryptoSecurity.Encrypt(stream.ToArray(), "DBパッチ用テーブルスキーマ"));
         }
 
         private List<string> Rows(string table)
@@ -112,7 +127,7 @@ namespace Backend.Tests
                 using (SqliteCommand command = new SqliteCommand("SELECT * FROM [" + table + "] ORDER BY 1", connection))
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
-                    while (reader.Read()) { rows.Add(reader[0] + "|" + reader[1] + "|" + reader[2]); }
+                    while (reader.Read()) { rows.Add(reader[0] + "|" + reader[1] + "|" + (reader[2] is byte[] bytes ? Encoding.Unicode.GetString(bytes) : reader[2])); }
                 }
             }
             return rows;
@@ -121,20 +136,12 @@ namespace Backend.Tests
         [Fact]
         public void ScriptsSchemaAndCsvFilesArePatchedIntoTheDatabase()
         {
-            using (Package package = DatabasePackage("DB1", "\\InitialScript\\init.sql", "\\Customer\\Customer.bl", "\\Customer\\Del\\del.csv", "\\Customer\\Add\\add.csv", "\\EndScript\\end.sql"))
+            using (Package package = DatabasePackage("DB1", new LocalDBEncryptionInfo[0], "\\InitialScript\\init.sql", "\\Customer\\Customer.bl", "\\Customer\\Del\\del.csv", "\\Customer\\Add\\add.csv", "\\EndScript\\end.sql"))
             {
                 Package.Put(package.Root, "InitialScript/init.sql",
                     "CREATE TABLE [Customer] ([Code] int PRIMARY KEY, [Name] nvarchar(50), [Note] nvarchar(50))\r\nGO\r\n" +
                     "INSERT INTO [Customer] VALUES (1, 'first', 'a');\r\nINSERT INTO [Customer] VALUES (2, 'second', 'b');\r\nINSERT INTO [Customer] VALUES (3, 'third', 'c');\r\nGO\r\n");
-                TableSchema schema = new TableSchema("Customer", "Customer", new List<ColumnSchema>
-                {
-                    new ColumnSchema { m_columnIndex = 0, m_columnID = "[Code]", m_columnName = "Code", m_columntype = "Int32", m_isPrimaryKey = true },
-                    new ColumnSchema { m_columnIndex = 1, m_columnID = "[Name]", m_columnName = "Name", m_columntype = "String" },
-                    new ColumnSchema { m_columnIndex = 2, m_columnID = "[Note]", m_columnName = "Note", m_columntype = "String" },
-                });
-                TableSchema.Serialize(out MemoryStream stream, schema);
-                Directory.CreateDirectory(Path.Combine(package.Root, "Customer"));
-                File.WriteAllBytes(Path.Combine(package.Root, "Customer/Customer.bl"), TableSchemaCryptoSecurity.Encrypt(stream.ToArray(), "DBパッチ用テーブルスキーマ"));
+                PutSchema(package, "Customer", "Code", "Name", "Note", false);
                 Package.Put(package.Root, "Customer/Del/del.csv", "2\r\n");
                 Package.Put(package.Root, "Customer/Add/add.csv", "4,\"Smith, John\",new\r\n3,third,changed\r\n");
                 Package.Put(package.Root, "EndScript/end.sql", "UPDATE [Customer] SET [Note] = 'end' WHERE [Code] = 1\r\n");
@@ -149,9 +156,31 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void EncryptedColumnsAreWrittenWithTheTablesKey()
+        {
+            string password = Ticket + CompanyCode + CompanyName;
+            LocalDBEncryptionInfo key = new LocalDBEncryptionInfo("Card", LocalCryptoSecurity.Encrypt("CardKey", password), LocalCryptoSecurity.Encrypt("k'ey", password));
+            using (Package package = DatabasePackage("DB3", new[] { key }, "\\InitialScript\\init.sql", "\\Card\\Card.bl", "\\Card\\Add\\a.csv"))
+            {
+                Package.Put(package.Root, "InitialScript/init.sql", "CREATE TABLE Card (Id int PRIMARY KEY, Holder nvarchar(40), Number varbinary(256))\r\nGO\r\nINSERT INTO Card VALUES (2, 'old', NULL)\r\nGO\r\n");
+                PutSchema(package, "Card", "Id", "Holder", "Number", true);
+                Package.Put(package.Root, "Card/Add/a.csv", "1,Ann,4111-1111\r\n2,Bob,5500-0000\r\n");
+                Process core = Programs.StartSetupLogicCore();
+
+                Assert.Equal(0, package.Run());
+
+                Assert.Equal(0, package.Value("", "ErrorCode"));
+                List<string> rows = Rows("Card");
+                Assert.Equal(new[] { "1|Ann|", "2|Bob|" }, rows.ConvertAll(row => row.Substring(0, 6)));
+                Assert.All(rows, row => Assert.True(row.Length > 6 && !row.EndsWith("-1111") && !row.EndsWith("-0000"), row));
+                Assert.True(core.WaitForExit(30000));
+            }
+        }
+
+        [Fact]
         public void AFailingScriptStopsTheUpdateWithError103()
         {
-            using (Package package = DatabasePackage("DB2", "\\InitialScript\\init.sql"))
+            using (Package package = DatabasePackage("DB2", new LocalDBEncryptionInfo[0], "\\InitialScript\\init.sql"))
             {
                 Package.Put(package.Target, "app.dll", "old");
                 Package.Put(package.Root, "InitialScript/init.sql", "CREATE TABLE [Broken] ([Code] int)\r\nGO\r\nINSERT INTO [Nowhere] VALUES (1)\r\nGO\r\n");
