@@ -154,6 +154,10 @@ namespace Backend.Tests
                     new[] { key.GetValue("CurrentVersion"), key.GetValue("CommonPatchStopFlag"), key.GetValue("ErrorCode"), key.GetValue("ErrorMessage"), key.GetValue("PackageCode") });
             }
 
+            Assert.Equal(RegistryStatus.Success, service.SetUpdateVersion(root, "3.1", 2, null, 0, false));
+            Assert.Equal(RegistryStatus.Success, service.SetInstallerLog(root, 0, "", "PKG2", false));
+            Assert.Equal(new object[] { "3.1", "PKG2" }, new[] { Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + root, "CU_CurrentVersion", null), Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + root, "PackageCode", null) });
+
             Assert.Equal(RegistryStatus.NotExist, service.SetUpdateVersion(root + "\\none", "3.0", 0, null, 0, true));
             Assert.Equal(RegistryStatus.NotExist, service.SetInstallerLog(root + "\\none", 0, "", "", true));
         }

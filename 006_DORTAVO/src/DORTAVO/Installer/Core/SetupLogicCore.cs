@@ -413,7 +413,7 @@ namespace DORTAVO.Installer.Core
 		/// クライアントアップデートの場合はClientを指定。</param>
 		/// <param name="GroupCode">UpdateType.GroupClientオとき入力。</param>
 		/// <param name="PatchStopSwitch">ClientPatchを停止するかいなか</param>
-		/// <param name="Overwrite">レジストリの値が存在する場合、上書きを行う</param>
+		/// <param name="Overwrite">参照しない（値は常に上書きする）</param>
 		/// <returns></returns>
 		public RegistryStatus SetUpdateVersion(
 			string RegistryRootName,
@@ -446,7 +446,7 @@ namespace DORTAVO.Installer.Core
 		/// <param name="ErrorCode">エラーコード</param>
 		/// <param name="ErrorMessage">エラーメッセージ</param>
 		/// <param name="PackageCode">パッケージコード（ないときは、Non-Protect を指定） [PMC対応用]</param>
-		/// <param name="Overwrite">レジストリの値が存在する場合、上書きを行う</param>
+		/// <param name="Overwrite">参照しない（値は常に上書きする）</param>
 		/// <returns></returns>
 		public RegistryStatus SetInstallerLog(
 			String RegistryRootName,

@@ -91,7 +91,7 @@ namespace DORTAVO.Installer.Core.Support.Win32
         /// クライアントアップデートの場合はClientを指定。</param>
         /// <param name="GroupCode">GroupCodeを入力（必要な場合のみ）</param>
         /// <param name="PatchStopSwitch">ClientPatchを停止するかいなか</param>
-        /// <param name="Overwrite">レジストリの値が存在する場合、上書きを行う</param>
+        /// <param name="Overwrite">参照しない（キーは書き込み用に開き、値は常に上書きする）</param>
         /// <returns></returns>
         public void SetRegistryUpdateVersion(
 			String RegistryRootName,
@@ -101,9 +101,8 @@ namespace DORTAVO.Installer.Core.Support.Win32
 			Int32 PatchStopSwitch,
 			Boolean Overwrite)
 		{
+			using (RegistryKey rKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\" + RegistryRootName, true) ?? throw new ArgumentException(RegistryRootName))
 			{
-				RegistryKey rKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\" + RegistryRootName, Overwrite) ?? throw new ArgumentException(RegistryRootName);
-
 				if (UpdateType == 0) //ExeID
 				{
 					rKey.SetValue(@"CurrentVersion", TargetVersion);
@@ -179,7 +178,7 @@ namespace DORTAVO.Installer.Core.Support.Win32
         /// <param name="ErrorCode">エラーコード</param>
         /// <param name="ErrorMessage">エラーメッセージ</param>
         /// <param name="PackageCode">パッケージコード（ないときは、Non-Protect を指定） [PMC対応用]</param>
-        /// <param name="Overwrite">レジストリの値が存在する場合、上書きを行う</param>
+        /// <param name="Overwrite">参照しない（キーは書き込み用に開き、値は常に上書きする）</param>
         /// <returns></returns>
         public void SetRegistryInstallerLog(
 			String RegistryRootName,
@@ -188,8 +187,8 @@ namespace DORTAVO.Installer.Core.Support.Win32
 			String PackageCode,
 			Boolean Overwrite)
 		{
+			using (RegistryKey rKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\" + RegistryRootName, true) ?? throw new ArgumentException(RegistryRootName))
 			{
-				RegistryKey rKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\" + RegistryRootName, Overwrite) ?? throw new ArgumentException(RegistryRootName);
 				rKey.SetValue(@"ErrorCode", ErrorCode);
 				rKey.SetValue(@"ErrorMessage", ErrorMessage);
 				rKey.SetValue(@"PackageCode", PackageCode);
