@@ -37,6 +37,11 @@ namespace DORTAVO.ServiceProcess
             {
                 return InstallErrorCode.INSTALL_ERROR_SERVICE_NOT_START;
             }
+            catch (InvalidOperationException e) when ((e.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == 1060)
+            {
+                // ERROR_SERVICE_DOES_NOT_EXIST: コンストラクタは null を返さず、Status の取得で例外になる
+                return InstallErrorCode.INSTALL_ERROR_SERVICE_NOT_FOUND;
+            }
             catch
             {
                 return InstallErrorCode.INSTALL_ERROR_SERVICE_UNKNOWN_EXCEPTION;
@@ -73,6 +78,11 @@ namespace DORTAVO.ServiceProcess
             catch (System.ServiceProcess.TimeoutException)
             {
                 return InstallErrorCode.INSTALL_ERROR_SERVICE_NOT_STOP;
+            }
+            catch (InvalidOperationException e) when ((e.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == 1060)
+            {
+                // ERROR_SERVICE_DOES_NOT_EXIST: コンストラクタは null を返さず、Status の取得で例外になる
+                return InstallErrorCode.INSTALL_ERROR_SERVICE_NOT_FOUND;
             }
             catch
             {

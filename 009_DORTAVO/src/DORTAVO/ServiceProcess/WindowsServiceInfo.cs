@@ -43,6 +43,12 @@ namespace DORTAVO.ServiceProcess
             {
                 return InstallErrorCode.INSTALL_ERROR_SERVICE_NOT_START;
             }
+            catch (InvalidOperationException e) when ((e.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == 1060) //見つからない
+            {
+                // ERROR_SERVICE_DOES_NOT_EXIST: the constructor never returns null; reading Status
+                // throws instead.
+                return InstallErrorCode.INSTALL_ERROR_SERVICE_NOT_FOUND;
+            }
             catch //例外エラー
             {
                 return InstallErrorCode.INSTALL_ERROR_SERVICE_UNKNOWN_EXCEPTION;
@@ -85,6 +91,12 @@ namespace DORTAVO.ServiceProcess
             catch (System.TimeoutException) //停止できない
             {
                 return InstallErrorCode.INSTALL_ERROR_SERVICE_NOT_STOP;
+            }
+            catch (InvalidOperationException e) when ((e.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == 1060) //見つからない
+            {
+                // ERROR_SERVICE_DOES_NOT_EXIST: the constructor never returns null; reading Status
+                // throws instead.
+                return InstallErrorCode.INSTALL_ERROR_SERVICE_NOT_FOUND;
             }
             catch //この他の例外エラー
             {
