@@ -287,7 +287,7 @@ namespace DORTAVO.Installer.InstallService
                     ProcessStartInfo i = new ProcessStartInfo();
                     i.WorkingDirectory = Path.GetDirectoryName(sourceFullPath) + Path.DirectorySeparatorChar;
                     i.FileName = sourceFullPath;
-                    Process p = new Process();
+                    using Process p = new Process();
                     p.StartInfo = i;
                     p.Start();
                     // Programs run one at a time; each must exit before the next starts. Start

@@ -35,7 +35,7 @@ namespace DORTAVO.Installer.Core.Support.Process
 					FileName = FilePath
 				};
 
-				global::System.Diagnostics.Process process = new global::System.Diagnostics.Process()
+				using global::System.Diagnostics.Process process = new global::System.Diagnostics.Process()
 				{
 					StartInfo = psInfo,
 				};
