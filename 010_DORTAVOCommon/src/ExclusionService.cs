@@ -66,7 +66,16 @@ namespace DORTAVO.Common
 		private void WaitForMutexRelease()
 		{
 			// Blocks until the other holder releases or abandons the mutex.
-			mutex.WaitOne();
+			try
+			{
+				mutex.WaitOne();
+			}
+			catch (AbandonedMutexException)
+			{
+				// The other holder ended without releasing; this thread owns the mutex all the same.
+			}
+			// Ownership belongs to this thread, which ends here, so it is given back at once.
+			mutex.ReleaseMutex();
 			EventHandler handler = MutexReleased;
 			if (handler != null)
 			{

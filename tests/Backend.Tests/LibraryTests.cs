@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using DORTAVO.Common;
 using DORTAVO.Installer;
 using DORTAVO.Security.Cryptography;
 using DORTAVO.Xml.Serialization;
@@ -9,7 +12,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>Library calls that no program of this tree makes: 001's CryptoSecurity, 007 and 003's RegistryHelper.</summary>
+    /// <summary>Library calls that no program of this tree makes: 001's CryptoSecurity, 007, 003's RegistryHelper and 010's ExclusionService.</summary>
     public class LibraryTests
     {
         private static readonly byte[] Data = Encoding.UTF8.GetBytes("connection text 接続");
@@ -57,6 +60,35 @@ namespace Backend.Tests
             Assert.NotEqual(stream.ToArray(), encrypted);
             Assert.Equal(new[] { "Customer", "dbo.Customer" }, new[] { loaded.TableName, loaded.TableID });
             Assert.Equal(schema.ColumnSchemaList, loaded.ColumnSchemaList);
+        }
+
+        /// <summary>
+        /// A second instance (the mutex is held, so the constructor takes the Running branch that
+        /// Mono can run) waits for a holder that ends without releasing, and leaves the mutex free.
+        /// </summary>
+        [Fact]
+        public void ExclusionServiceWaitsForAnAbandonedMutexAndLeavesItFree()
+        {
+            string key = "BackendTests" + Guid.NewGuid().ToString("N");
+            ManualResetEvent held = new ManualResetEvent(false), end = new ManualResetEvent(false), released = new ManualResetEvent(false);
+            Thread holder = new Thread(() => { Mutex owned = new Mutex(true, key); held.Set(); end.WaitOne(); GC.KeepAlive(owned); });
+            holder.Start();
+            held.WaitOne();
+
+            using (ExclusionService service = new ExclusionService(key))
+            {
+                Assert.Equal(ExclusionService.State.Running, service.ApplicationState);
+                service.MutexReleased += (sender, e) => released.Set();
+                service.StartWaitMutexReleaseThread();
+                end.Set();
+
+                Assert.True(released.WaitOne(10000));
+                using (Mutex mutex = new Mutex(false, key))
+                {
+                    Assert.True(mutex.WaitOne(10000));
+                    mutex.ReleaseMutex();
+                }
+            }
         }
 
         [Fact]
