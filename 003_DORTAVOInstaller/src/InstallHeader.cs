@@ -279,11 +279,13 @@ namespace DORTAVO.Installer
         /// </summary>
         public static InstallHeader Deserialize(String path)
         {
-            FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
-            XmlSerializer serializer = new XmlSerializer(typeof(InstallHeader));
-            InstallHeader install = (InstallHeader)serializer.Deserialize(fileStream);
-            fileStream.Close();
-            return install;
+            using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
+            {
+                XmlSerializer serializer = new XmlSerializer(typeof(InstallHeader));
+                InstallHeader install = (InstallHeader)serializer.Deserialize(fileStream);
+                fileStream.Close();
+                return install;
+            }
         }
 
        /// <summary>

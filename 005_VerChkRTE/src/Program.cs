@@ -148,13 +148,13 @@ namespace VerChkRTE
                         }
                         // The backups are written before the live values are overwritten, so the
                         // old values survive if a later write fails.
-                        regkey.SetValue("#CurrentVersion", regkey.GetValue("CurrentVersion"));
-                        // SetValue rejects null, so a missing TargetVersion is stored as an empty
-                        // string; the CurrentVersion backup has no such fallback.
+                        regkey.SetValue("#CurrentVersion", regkey.GetValue("CurrentVersion") ?? "");
+                        // SetValue rejects null, so a missing CurrentVersion or TargetVersion is
+                        // stored as an empty string.
                         regkey.SetValue("#TargetVersion", regkey.GetValue("TargetVersion") ?? "");
                         regkey.SetValue("ErrorMessage", OSVersion + "/" + DrvPkgVer);
                         regkey.SetValue("#FixPMCv2", DateTime.Now.ToString() + " by " + user + " " + appname);
-                        regkey.SetValue("CurrentVersion", CurrentVer);
+                        regkey.SetValue("CurrentVersion", CurrentVer??"");
                         regkey.SetValue("TargetVersion", TargetVer??"");
                         Log("Fixed by " + user);
                         Log("CurrentVersion(Fixed)=" + CurrentVer);

@@ -110,13 +110,16 @@ namespace DORTAVO.Security.Cryptography
             tdsp.IV = Generate(key, tdsp.IV.Length);
 
             // Decrypt the data by writing it to a stream.
-            MemoryStream ms = new MemoryStream();
-            CryptoStream cs = new CryptoStream(ms, tdsp.CreateDecryptor(tdsp.Key, tdsp.IV), CryptoStreamMode.Write);
-            cs.Write(encdata, 0, encdata.Length);
-            cs.Close();
-            byte[] decData = ms.ToArray();
-            ms.Close();
-            return decData;
+            using (MemoryStream ms = new MemoryStream())
+            using (ICryptoTransform decryptor = tdsp.CreateDecryptor(tdsp.Key, tdsp.IV))
+            using (CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Write))
+            {
+                cs.Write(encdata, 0, encdata.Length);
+                cs.Close();
+                byte[] decData = ms.ToArray();
+                ms.Close();
+                return decData;
+            }
         }
 
     }
