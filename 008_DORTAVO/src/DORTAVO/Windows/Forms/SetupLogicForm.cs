@@ -410,8 +410,9 @@ namespace DORTAVO.Windows.Forms
 			}
 			this.pnl_View.Visible = true;
 
-			// FormHidden hides the tray icon, may restart the product, and exits the application.
-			this.FormHidden.BeginInvoke( false, EventArgs.Empty, null, null );
+			// FormHidden hides the tray icon, may restart the product, and exits the application;
+			// it is posted to the UI thread and runs once the slide-out has returned.
+			this.BeginInvoke( this.FormHidden, false, EventArgs.Empty );
 		}
 		#endregion
 
@@ -686,8 +687,11 @@ namespace DORTAVO.Windows.Forms
 			{
 				// On failure the total bar is reset to 0 so the completed stages are not shown as
 				// progress.
-				this.pgb_TotalPercent.Value = 0;
-				this.lbl_TotalPercent.Text = "0%";
+				this.Invoke( new MethodInvoker( delegate
+				{
+					this.pgb_TotalPercent.Value = 0;
+					this.lbl_TotalPercent.Text = "0%";
+				} ) );
 				this.EndNotifyIcon( this.icnInstallFailed );
 				this.EndJobStatus( Common.Msg.Caption_UpdateCancelled );
 			}

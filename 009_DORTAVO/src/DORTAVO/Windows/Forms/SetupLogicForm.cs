@@ -375,7 +375,7 @@ namespace DORTAVO.Windows.Forms
             }
             pnl_View.Visible = true;
             // Raised asynchronously, so the install runs on a pool thread and not inside this UI
-            // call.
+            // call; the methods it calls that touch controls marshal back through Invoke.
             FormShown.BeginInvoke(true, EventArgs.Empty, null, null);
         }
         /// <summary>
@@ -410,8 +410,9 @@ namespace DORTAVO.Windows.Forms
                 position = position + 5;
             }
             pnl_View.Visible = true;
-            // Asynchronous, so the exit handler runs after the hide animation has returned.
-            FormHidden.BeginInvoke(false, EventArgs.Empty, null, null);
+            // Posted to the UI thread, so the exit handler runs there after the hide animation has
+            // returned.
+            BeginInvoke(FormHidden, false, EventArgs.Empty);
         }
         /// <summary>
         /// 画面を閉じる
@@ -454,6 +455,11 @@ namespace DORTAVO.Windows.Forms
         // 自動更新処理
         public void SetJobStatus(int MaximumValue, string Caption)
         {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<int, string>(SetJobStatus), MaximumValue, Caption);
+                return;
+            }
             // Value is reset before Maximum is changed so the old value cannot exceed a smaller
             // new maximum.
             pgb_JobPercent.Value = 0;
@@ -465,16 +471,31 @@ namespace DORTAVO.Windows.Forms
         }
         public void SetRollbackStatus(int StoppedPoint, string Caption)
         {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<int, string>(SetRollbackStatus), StoppedPoint, Caption);
+                return;
+            }
             rollbackStartedAt = StoppedPoint;
             lbl_JobStatus.Text = Caption;
         }
         private void UpdateJobStatus(int Value)
         {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<int>(UpdateJobStatus), Value);
+                return;
+            }
             pgb_JobPercent.Value = Value;
             lbl_JobPercent.Text = CalculatePercentage(pgb_JobPercent.Maximum, Value) + "%";
         }
         private void DecreaseJobStatus(int Value)
         {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<int>(DecreaseJobStatus), Value);
+                return;
+            }
             // During rollback, only values below the point where rollback began move the bar
             // backwards.
             if (Value < rollbackStartedAt)
@@ -485,6 +506,11 @@ namespace DORTAVO.Windows.Forms
         }
         private void EndJobStatus(string Caption)
         {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<string>(EndJobStatus), Caption);
+                return;
+            }
             pbx_Hide.Enabled = false;
             Show();
             lbl_JobStatus.Text = Caption;
@@ -501,6 +527,11 @@ namespace DORTAVO.Windows.Forms
         }
         private void UpdateTotalStatus(int Value)
         {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<int>(UpdateTotalStatus), Value);
+                return;
+            }
             pgb_TotalPercent.Value = Value;
             lbl_TotalPercent.Text = Value + "%";
         }
@@ -608,8 +639,11 @@ namespace DORTAVO.Windows.Forms
             {
                 // On failure the overall bar is reset to zero, not left at the last completed
                 // phase.
-                pgb_TotalPercent.Value = 0;
-                lbl_TotalPercent.Text = "0%";
+                Invoke(new MethodInvoker(delegate
+                {
+                    pgb_TotalPercent.Value = 0;
+                    lbl_TotalPercent.Text = "0%";
+                }));
                 EndNotifyIcon(icnInstallFailed);
                 EndJobStatus(Msg.Caption_UpdateCancelled);
             }
