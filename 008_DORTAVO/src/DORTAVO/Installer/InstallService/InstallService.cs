@@ -230,7 +230,7 @@ namespace DORTAVO.Installer.InstallService
                     ProcessStartInfo psi = new ProcessStartInfo();
                     psi.WorkingDirectory = Path.GetDirectoryName(sourceFullPath) + Path.DirectorySeparatorChar;
                     psi.FileName = sourceFullPath;
-                    Process ps = new Process();
+                    using Process ps = new Process();
                     ps.StartInfo = psi;
                     ps.Start();
                     ps.WaitForExit();
@@ -542,6 +542,7 @@ namespace DORTAVO.Installer.InstallService
         /// </summary>
         public void MoveOldVersionFiles()
         {
+            if (isSuccess == false) { return; }
             int count = 0;
             TempFolderPath = TempRoot + "\\" + Guid.NewGuid();
             CreateTempDirectory();
@@ -633,6 +634,8 @@ namespace DORTAVO.Installer.InstallService
                 {
                     if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 }
+                RollbackStarted(count, EventArgs.Empty);
+                RollbackTempFiles();
                 this.isSuccess = false;
             }
         }
@@ -687,7 +690,7 @@ namespace DORTAVO.Installer.InstallService
         /// </summary>
         public void Install()
         {
-            if (ContentsCheck(TargetRoot) && isSuccess)
+            if (isSuccess && ContentsCheck(TargetRoot))
             {
                 DoCopy(SourceRoot, TargetRoot);
             }
@@ -855,6 +858,8 @@ namespace DORTAVO.Installer.InstallService
                 {
                     if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 }
+                RollbackStarted(count, EventArgs.Empty);
+                RollbackTempFiles();
                 this.isSuccess = false;
             }
         }
