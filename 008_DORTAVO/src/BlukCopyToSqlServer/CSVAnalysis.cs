@@ -190,12 +190,12 @@ namespace BlukCopyToSqlServer
         {
             if (target.StartsWith("\"") && target.EndsWith("\""))
             {
-                target = target.Substring(1, target.Length - 2);
+                target = target.Substring(1, target.Length - 2).Replace("\"\"", "\"");
             }
-            else if (target.StartsWith("\"") && target.EndsWith(" "))
+            else if (target.StartsWith("\"") && target.EndsWith(" ") && target.TrimEnd().Length > 1 && target.TrimEnd().EndsWith("\""))
             {
                 target = target.TrimEnd();
-                target = target.Substring(1, target.Length - 2);
+                target = target.Substring(1, target.Length - 2).Replace("\"\"", "\"");
             }
 
             if (target.StartsWith("{") && target.EndsWith("}"))

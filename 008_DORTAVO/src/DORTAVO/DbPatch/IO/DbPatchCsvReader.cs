@@ -245,7 +245,8 @@ namespace DORTAVO.DbPatch.IO
             {
                 string resultLine = null;
                 // Peek returns -1 at end of stream, so null is returned and the enumeration stops.
-                if (IsOpen && Reader.Peek() != -1)
+                // An empty line (CR LF alone) is skipped and the next line is read.
+                while (resultLine == null && IsOpen && Reader.Peek() != -1)
                 {
                     StringBuilder bufferLine = new StringBuilder();
 
@@ -256,11 +257,10 @@ namespace DORTAVO.DbPatch.IO
                         char readChar = Convert.ToChar(iPeek);
                         if (readChar == '\r')
                         {
-                            // A CR as the last character makes Peek return -1, and
-                            // Convert.ToChar(-1) throws; the catch in ReadNextRecord then reports
-                            // it and returns null.
+                            // A CR as the last character makes Peek return -1, which is kept as a
+                            // bare CR below.
                             int iPeek2 = Reader.Peek();
-                            char readChar2 = Convert.ToChar(iPeek2);
+                            char readChar2 = iPeek2 == -1 ? '\r' : Convert.ToChar(iPeek2);
                             // A CR LF inside quotes, or a bare CR, is kept in the text. Only CR LF
                             // outside quotes ends the line.
                             if (readChar2 == '\n' && bDQ == false)
@@ -286,8 +286,7 @@ namespace DORTAVO.DbPatch.IO
                         }
                     }
 
-                    // An empty line (CR LF alone) gives an empty buffer and returns null, so
-                    // enumeration stops at the first blank line even if records follow.
+                    // An empty line (CR LF alone) gives an empty buffer, and the loop reads on.
                     if (bufferLine.Length > 0)
                     {
                         resultLine = bufferLine.ToString();
