@@ -107,12 +107,17 @@ namespace Backend.Tests
         /// <summary>Writes the encrypted schema file of a table with an int key and two text columns.</summary>
         private static void PutSchema(Package package, string table, string key, string first, string second, bool secondEncrypted)
         {
-            TableSchema schema = new TableSchema(table, table, new List<ColumnSchema>
-            {
-                new ColumnSchema { m_columnIndex = 0, m_columnID = "[" + key + "]", m_columnName = key, m_columntype = "Int32", m_isPrimaryKey = true },
-                new ColumnSchema { m_columnIndex = 1, m_columnID = "[" + first + "]", m_columnName = first, m_columntype = "String" },
-                new ColumnSchema { m_columnIndex = 2, m_columnID = "[" + second + "]", m_columnName = second, m_columntype = "String", m_isEncrypted = secondEncrypted },
-            });
+            PutSchema(package, table, Column(0, key, "Int32", true), Column(1, first, "String"), Column(2, second, "String", false, secondEncrypted));
+        }
+
+        private static ColumnSchema Column(int index, string name, string type, bool primaryKey = false, bool encrypted = false)
+        {
+            return new ColumnSchema { m_columnIndex = index, m_columnID = "[" + name + "]", m_columnName = name, m_columntype = type, m_isPrimaryKey = primaryKey, m_isEncrypted = encrypted };
+        }
+
+        private static void PutSchema(Package package, string table, params ColumnSchema[] columns)
+        {
+            TableSchema schema = new TableSchema(table, table, new List<ColumnSchema>(columns));
             TableSchema.Serialize(out MemoryStream stream, schema);
             Directory.CreateDirectory(Path.Combine(package.Root, table));
             File.WriteAllBytes(Path.Combine(package.Root, table, table + ".bl"), TableSchemaCryptoSecurity.Encrypt(stream.ToArray(), "DBパッチ用テーブルスキーマ"));
@@ -178,6 +183,47 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void BlankNumbersBecomeNullAndKeyOnlyRowsThatExistAreKept()
+        {
+            using (Package package = DatabasePackage("DB4", new LocalDBEncryptionInfo[0], "\\InitialScript\\init.sql", "\\Stock\\Stock.bl", "\\Stock\\Add\\a.csv", "\\Tag\\Tag.bl", "\\Tag\\Add\\a.csv"))
+            {
+                Package.Put(package.Root, "InitialScript/init.sql", "CREATE TABLE Stock (Id int PRIMARY KEY, Name nvarchar(20), Qty int)\r\nGO\r\n" +
+                    "CREATE TABLE Tag (Id int, Name nvarchar(20), Kind nvarchar(20), PRIMARY KEY (Id, Name, Kind))\r\nGO\r\nINSERT INTO Tag VALUES (1, 'a', 'x')\r\nGO\r\n");
+                PutSchema(package, "Stock", Column(0, "Id", "Int32", true), Column(1, "Name", "String"), Column(2, "Qty", "Int32"));
+                PutSchema(package, "Tag", Column(0, "Id", "Int32", true), Column(1, "Name", "String", true), Column(2, "Kind", "String", true));
+                Package.Put(package.Root, "Stock/Add/a.csv", "1,apple,\r\n2,pear,3\r\n");
+                Package.Put(package.Root, "Tag/Add/a.csv", "1,a,x\r\n2,b,y\r\n");
+                Process core = Programs.StartSetupLogicCore();
+
+                Assert.Equal(0, package.Run());
+
+                Assert.Equal(0, package.Value("", "ErrorCode"));
+                Assert.Equal(new[] { "1|apple|", "2|pear|3" }, Rows("Stock"));
+                Assert.Equal(new[] { "1|a|x", "2|b|y" }, Rows("Tag"));
+                Assert.True(core.WaitForExit(30000));
+            }
+        }
+
+        [Fact]
+        public void EncryptedColumnsWithoutAKeyStopTheUpdate()
+        {
+            using (Package package = DatabasePackage("DB5", new LocalDBEncryptionInfo[0], "\\InitialScript\\init.sql", "\\Badge\\Badge.bl", "\\Badge\\Add\\a.csv"))
+            {
+                Package.Put(package.Root, "InitialScript/init.sql", "CREATE TABLE Badge (Id int PRIMARY KEY, Holder nvarchar(40), Number varbinary(256))\r\nGO\r\n");
+                PutSchema(package, "Badge", "Id", "Holder", "Number", true);
+                Package.Put(package.Root, "Badge/Add/a.csv", "1,Ann,4111-1111\r\n");
+                Process core = Programs.StartSetupLogicCore();
+
+                Assert.Equal(0, package.Run());
+
+                Assert.Equal(InstallErrorCode.UNKNOWN, package.Value("", "ErrorCode"));
+                Assert.Empty(Rows("Badge"));
+                Assert.Null(package.Value("", "CurrentVersion"));
+                Assert.True(core.WaitForExit(30000));
+            }
+        }
+
+        [Fact]
         public void AFailingScriptStopsTheUpdateWithError103()
         {
             using (Package package = DatabasePackage("DB2", new LocalDBEncryptionInfo[0], "\\InitialScript\\init.sql"))
@@ -226,7 +272,7 @@ namespace Backend.Tests
         [Fact]
         public void CsvRecordsKeepQuotedLineBreaksAndCommas()
         {
-            File.WriteAllText(file, "1,\"two\r\nlines\",x\r\n2,\"a \"\"quoted\"\" word, and more\",y\r\n");
+            File.WriteAllText(file, "1,\"two\r\nlines\",x\r\n\r\n2,\"a \"\"quoted\"\" word, and more\",y\r\n");
             using (DbPatchCsvReader reader = new DbPatchCsvReader())
             {
                 reader.Open(file);

@@ -42,6 +42,8 @@ namespace DORTAVO.DbPatch.DB
         protected readonly string ERR_DATABASE_INSERT_CSV_FOLDER_NOT_EXIST_F = "データベースの追加用 CSV ファイルのフォルダが見つかりません：{0}";
         /// <summary>エラーメッセージ：データベースの追加用 CSV ファイルの処理が失敗</summary>
         protected readonly string ERR_DATABASE_INSERT_CSV_FAILED_F = "データベースの追加用 CSV ファイルの処理が失敗：{0} ({1})";
+        /// <summary>エラーメッセージ：暗号化列のあるテーブルの暗号化キーが見つかりません</summary>
+        protected readonly string ERR_ENCRYPTION_KEY_NOT_FOUND_F = "暗号化列のあるテーブルの暗号化キーが見つかりません：{0}";
 
         #endregion
 
@@ -330,9 +332,8 @@ namespace DORTAVO.DbPatch.DB
                                 catch (Exception ex)
                                 {
                                     string message = string.Format(ERR_TABLE_SCHEMA_READ_FAILED_F, ex.Message, ex.GetType().ToString());
-                                    // No break here: the null check below throws, leaving the
-                                    // transaction to be disposed without an explicit Rollback.
                                     importException = new DbPatchException(ErrorCode.PatchTableSchemaReadFailed, message, ex);
+                                    break;
                                 }
                                 //念のため
                                 if (tableSchemaData == null)
@@ -549,12 +550,16 @@ namespace DORTAVO.DbPatch.DB
             string updStatement = CreateUpdateScript(schema.TableID, columList, key.Name);
             string insUpdStatement = string.Empty;
             string updUpdStatement = string.Empty;
-            // Encryption wrapping needs both name and password; with only one set, encrypted
-            // columns still call encryptbykey without opening the key.
+            // Encryption wrapping needs both name and password; without them encryptbykey would
+            // store NULL, so a table with encrypted columns fails instead.
             if (key.Name != string.Empty && key.Password != string.Empty)
             {
                 insUpdStatement = AppendEncryptionStatements(insStatement, key.Name, key.Password);
                 updUpdStatement = AppendEncryptionStatements(updStatement, key.Name, key.Password);
+            }
+            else if (Array.Exists(columList, column => column.m_isEncrypted))
+            {
+                throw new DbPatchException(ErrorCode.PatchTableSchemaInsertFailed, string.Format(ERR_ENCRYPTION_KEY_NOT_FOUND_F, schema.TableID));
             }
             else
             {
@@ -622,8 +627,8 @@ namespace DORTAVO.DbPatch.DB
                         else
                         {
                             // Other types are passed as strings and converted by SQL Server; a
-                            // blank cell becomes an empty string, not DBNull.
-                            param.Value = record[column.m_columnIndex];
+                            // blank cell of a numeric or date column becomes DBNull.
+                            param.Value = record[column.m_columnIndex].Length == 0 && SqlSupport.IsNumericType(column.m_columntype) ? (object)DBNull.Value : record[column.m_columnIndex];
                         }
 
                         paramBuffer.Add(param);
@@ -755,7 +760,7 @@ namespace DORTAVO.DbPatch.DB
             {
                 //ドットで始まっていない場合は
                 //ドットを付け足す
-                if (searchPattern[0] != '.')
+                if (searchPattern[0] != '.' && searchPattern[0] != '*')
                 {
                     // Example: "csv" becomes ".csv", then "*.csv"; "*.csv" is left unchanged.
                     searchPattern = string.Format(".{0}", searchPattern);
@@ -948,6 +953,12 @@ namespace DORTAVO.DbPatch.DB
                         columnSoeces.AppendFormat("@{0}", SqlSupport.DiscardBrackets(column.m_columnID));
                     }
                 }
+            }
+
+            //主キーだけのテーブルは、主キー列を自身の値のままにする
+            if (columnSoeces.Length == 0 && columnList.Length > 0)
+            {
+                columnSoeces.AppendFormat("{0}={0}", SqlSupport.AppendBrakets(columnList[0].m_columnID));
             }
 
             //文字列のフォーマット

@@ -220,9 +220,9 @@ namespace DORTAVO.DbPatch.DB
             string value = extension;
             if (value.Length > 0)
             {
-                // Both "sql" and ".sql" become "*.sql"; an empty extension stays empty and is
-                // passed to GetFiles as it is.
-                if (value[0] != '.') { value = string.Format(".{0}", value); }
+                // "sql", ".sql" and "*.sql" all become "*.sql"; an empty extension stays empty and
+                // is passed to GetFiles as it is.
+                if (value[0] != '.' && value[0] != '*') { value = string.Format(".{0}", value); }
                 if (value[0] != '*') { value = string.Format("*{0}", value); }
             }
             return value;
@@ -304,8 +304,8 @@ namespace DORTAVO.DbPatch.DB
             {
                 // SQLファイルを開く
                 Reader.Open(sqlFile.FullName);
-                // Reader errors are sent to an empty handler, so a file that cannot be opened or
-                // read only gives fewer or no blocks; no exception is thrown.
+                // Reader errors are thrown again by the handler, so a file that cannot be opened or
+                // read fails with the script-read error code.
                 foreach (string item in Reader)
                 {
                     // Blocks that are empty after removing the delimiter, such as a delimiter line
@@ -415,6 +415,7 @@ namespace DORTAVO.DbPatch.DB
 
         private void Reader_PatchExceptionEvent(object sender, PatchExceptionEventArgs e)
         {
+            throw e.Error;
         }
         #endregion
 

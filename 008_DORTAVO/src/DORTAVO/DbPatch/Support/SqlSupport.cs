@@ -72,7 +72,7 @@ namespace DORTAVO.DbPatch.Support {
                 return SqlDbType.SmallDateTime.ToString();
             }
 
-            if (type.Equals("CHAR", ignoreCase)) {
+            if (type.Equals("CHAR", ignoreCase) && !type.Equals("Char")) {
                 return SqlDbType.Char.ToString();
             }
 
