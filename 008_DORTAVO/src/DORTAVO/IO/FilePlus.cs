@@ -17,7 +17,7 @@ namespace DORTAVO.IO
 		{
 			FileInfo fileInfo = new FileInfo(filePath);
 			//読み取り専用ファイルの削除
-			if ((fileInfo.Attributes & FileAttributes.ReadOnly) > 0)
+			if (fileInfo.Exists && (fileInfo.Attributes & FileAttributes.ReadOnly) > 0)
 			{
 				// Clearing ReadOnly first is required because FileInfo.Delete throws
 				// UnauthorizedAccessException on a read-only file; all other attributes are

@@ -30,11 +30,11 @@ namespace DORTAVO.DbPatch.Data {
         }
 
         public override string ToString() {
-            return string.Format("DbEncryptionKey [{0},{1}]", string.Format("Name:\"{0}\"", Name), string.Format("Password:\"{0}\"", Password));
+            return string.Format("DbEncryptionKey [{0},{1}]", string.Format("Name:\"{0}\"", Name), "Password:\"****\"");
         }
 
         public override int GetHashCode() {
-            return Name.GetHashCode() ^ Password.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Name) ^ Password.GetHashCode();
         }
 
         public override bool Equals(object obj) {
@@ -53,7 +53,7 @@ namespace DORTAVO.DbPatch.Data {
                 return false;
             }
 
-            if (!Password.Equals(obj.Password, cic)) {
+            if (!Password.Equals(obj.Password, StringComparison.Ordinal)) {
                 return false;
             }
 

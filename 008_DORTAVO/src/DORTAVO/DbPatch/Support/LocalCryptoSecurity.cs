@@ -67,7 +67,7 @@ namespace DORTAVO.DbPatch.Support {
                 encoding = Encoding.Unicode;
             }
 
-            SHA1CryptoServiceProvider sha = new SHA1CryptoServiceProvider();
+            using SHA1CryptoServiceProvider sha = new SHA1CryptoServiceProvider();
 
             byte[] hash = sha.ComputeHash(encoding.GetBytes(text));
 
@@ -78,7 +78,7 @@ namespace DORTAVO.DbPatch.Support {
 
             byte[] sourceBytes = Encoding.Default.GetBytes(StringData);
 
-            RijndaelManaged rmd = new RijndaelManaged();
+            using RijndaelManaged rmd = new RijndaelManaged();
 
             byte[] encBytes;
             byte[] key = null;
@@ -101,7 +101,7 @@ namespace DORTAVO.DbPatch.Support {
         public static string Decrypt(string EncData, string Password) {
             byte[] encBytes = Convert.FromBase64String(EncData);
 
-            RijndaelManaged rmd = new RijndaelManaged();
+            using RijndaelManaged rmd = new RijndaelManaged();
 
             byte[] sourceBytes;
             byte[] key = null;
@@ -122,7 +122,7 @@ namespace DORTAVO.DbPatch.Support {
         }
 
         private static void GenerateKeys(string password, out byte[] key, out byte[] iv) {
-            SHA1CryptoServiceProvider sha = new SHA1CryptoServiceProvider();
+            using SHA1CryptoServiceProvider sha = new SHA1CryptoServiceProvider();
 
             byte[] passwordBytes = sha.ComputeHash(Encoding.Unicode.GetBytes(password));
 
