@@ -89,7 +89,7 @@ namespace Backend.Tests
         /// <summary>A package with D entries, and the token the PMC stand-in gives for its product.</summary>
         private Package DatabasePackage(string productCode, LocalDBEncryptionInfo[] keys, params string[] databaseFiles)
         {
-            Package package = new Package("008_DORTAVO");
+            Package package = new Package("Setup");
             package.Header.ProductCode = productCode;
             package.Header.ServiceCode = "S01";
             package.Files(Array.ConvertAll(databaseFiles, file => Package.Entry(file, "D")));

@@ -18,7 +18,7 @@ namespace Backend.Tests
         public readonly InstallHeader Header;
         private readonly string setupFolder;
 
-        /// <param name="part">008_DORTAVO (the package folder beside the program's folder) or 009_DORTAVO (inside it)</param>
+        /// <param name="part">Setup (the package folder beside the program's folder) or SetupStandalone (inside it)</param>
         public Package(string part)
         {
             setupFolder = Path.Combine(Folder, "setup");
@@ -31,7 +31,7 @@ namespace Backend.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
-            Root = Path.Combine(part == "008_DORTAVO" ? Folder : setupFolder, "Pkg");
+            Root = Path.Combine(part == "Setup" ? Folder : setupFolder, "Pkg");
             Directory.CreateDirectory(Root);
             Header = new InstallHeader { RegistryRoot = RegistryRoot, RootFolderName = "Pkg", ProductCode = "P01", ProductName = "Sample", TargetType = 2, TargetVersion = "2.0.0", InstallSource = new InstallSource() };
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\" + RegistryRoot))

@@ -70,7 +70,7 @@ namespace Backend.Tests
         public static Process StartSetupLogicCore()
         {
             File.Delete(SetupPortFile);
-            Process process = Start(Built("006_DORTAVO", "SetupLogic_Core.exe"));
+            Process process = Start(Built("SetupLogic_Core", "SetupLogic_Core.exe"));
             WaitFor(() => File.Exists(SetupPortFile) && new FileInfo(SetupPortFile).Length > 0, "the SetupLogic_Core port file");
             return process;
         }

@@ -14,7 +14,7 @@ namespace Backend.Tests
         [Fact]
         public void AnUpdateReplacesFilesWritesTheRegistryRunsItsProgramAndEndsTheService()
         {
-            using (Package package = new Package("008_DORTAVO"))
+            using (Package package = new Package("Setup"))
             {
                 Package.Put(package.Target, "bin/app.dll", "old");
                 Package.Put(package.Root, "bin/app.dll", "new");
@@ -44,7 +44,7 @@ namespace Backend.Tests
         [Fact]
         public void AFailedCopyRestoresTheBackedUpFilesAndLogsError12()
         {
-            using (Package package = new Package("008_DORTAVO"))
+            using (Package package = new Package("Setup"))
             {
                 Package.Put(package.Target, "bin/app.dll", "old");
                 Package.Put(package.Root, "bin/app.dll", "new");

@@ -10,7 +10,7 @@ namespace Backend.Tests
         [Fact]
         public void AnUpdateReplacesFilesAndWritesTheRegistryAndGroupVersion()
         {
-            using (Package package = new Package("009_DORTAVO"))
+            using (Package package = new Package("SetupStandalone"))
             {
                 Package.Put(package.Target, "bin/app.dll", "old");
                 Package.Put(package.Root, "bin/app.dll", "new");
@@ -39,7 +39,7 @@ namespace Backend.Tests
         [Fact]
         public void AMissingTargetFolderCopiesNothingAndLogsError2()
         {
-            using (Package package = new Package("009_DORTAVO"))
+            using (Package package = new Package("SetupStandalone"))
             {
                 Package.Put(package.Root, "bin/app.dll", "new");
                 package.Files(Package.Entry("\\bin\\app.dll", "U"));

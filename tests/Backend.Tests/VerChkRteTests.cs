@@ -52,7 +52,7 @@ namespace Backend.Tests
 
         private string Run(string options, out int exitCode)
         {
-            return Programs.Run(Programs.Built("005_VerChkRTE", "VerChkRTE.exe"), "/configName \"" + config + "\" " + options, out exitCode);
+            return Programs.Run(Programs.Built("VerChkRTE", "VerChkRTE.exe"), "/configName \"" + config + "\" " + options, out exitCode);
         }
 
         private object Value(string name)
