@@ -361,12 +361,12 @@ namespace DORTAVO.Installer
                 if (this._PatchStopSwitch == 1)
                 {
                     // 上書き
-                    targetKey.SetValue("CommonPatchStopFlag", (Int32)1);
+                    targetKey.SetValue("CommonPatchStopFlag", 1);
                 }
                 else if (this._PatchStopSwitch == 2)
                 {
                     // クリア
-                    targetKey.SetValue("CommonPatchStopFlag", (Int32)0);
+                    targetKey.SetValue("CommonPatchStopFlag", 0);
                 }
             }
             targetKey.Close();
@@ -379,7 +379,7 @@ namespace DORTAVO.Installer
         public void SetInstallSuccess()
         {
             RegistryKey targetKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\" + this.RegistryRoot, true);
-            targetKey.SetValue("ErrorCode", (Int32)0);
+            targetKey.SetValue("ErrorCode", 0);
             targetKey.SetValue("ErrorMessage", "");
             targetKey.SetValue("PackageCode", "");
             targetKey.Close();

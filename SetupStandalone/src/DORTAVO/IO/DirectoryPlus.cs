@@ -22,7 +22,7 @@ namespace DORTAVO.IO
             // read-only file.
             foreach (FileInfo eachFile in directoryInfo.GetFiles())
             {
-                if ((int)(eachFile.Attributes & FileAttributes.ReadOnly) > 0)
+                if ((eachFile.Attributes & FileAttributes.ReadOnly) > 0)
                 {
                     eachFile.Attributes = FileAttributes.Normal;
                 }
@@ -33,7 +33,7 @@ namespace DORTAVO.IO
             {
                 DirectoryPlus.Delete(eachDirectory);
             }
-            if ((int)(directoryInfo.Attributes & FileAttributes.ReadOnly) > 0)
+            if ((directoryInfo.Attributes & FileAttributes.ReadOnly) > 0)
             {
                 directoryInfo.Attributes = FileAttributes.Normal;
             

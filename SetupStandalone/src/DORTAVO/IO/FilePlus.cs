@@ -22,7 +22,7 @@ namespace DORTAVO.IO
         {
             FileInfo targetInfo = new FileInfo(filePath);
             // The read-only flag must be cleared first, because deleting a read-only file throws.
-            if ((int)(targetInfo.Attributes & FileAttributes.ReadOnly) > 0)
+            if ((targetInfo.Attributes & FileAttributes.ReadOnly) > 0)
             {
                 targetInfo.Attributes = FileAttributes.Normal;
                 // For a missing file the Attributes read above throws first, so this delete never

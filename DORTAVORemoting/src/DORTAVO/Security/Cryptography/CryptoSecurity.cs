@@ -34,8 +34,7 @@ namespace DORTAVO.Security.Cryptography
                 stringbuilder.Append(hex);
             }
 
-            string result = stringbuilder.ToString().ToUpper();
-            return result;
+            return stringbuilder.ToString().ToUpper();
         }
 
         /// <summary>
@@ -98,8 +97,7 @@ namespace DORTAVO.Security.Cryptography
                 encoding = Encoding.Unicode;
             }
             SHA1CryptoServiceProvider csp = new SHA1CryptoServiceProvider();
-            byte[] hash = csp.ComputeHash(encoding.GetBytes(text));
-            return hash;
+            return csp.ComputeHash(encoding.GetBytes(text));
 
         }
 

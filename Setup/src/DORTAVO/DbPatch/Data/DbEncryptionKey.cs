@@ -61,15 +61,13 @@ namespace DORTAVO.DbPatch.Data {
         }
 
         public DbEncryptionKey Copy() {
-            DbEncryptionKey obj = new DbEncryptionKey(Name, Password);
-            return obj;
+            return new DbEncryptionKey(Name, Password);
         }
 
         // static
 
         public static DbEncryptionKey Copy(DbEncryptionKey value) {
-            DbEncryptionKey obj = new DbEncryptionKey(value.Name, value.Password);
-            return obj;
+            return new DbEncryptionKey(value.Name, value.Password);
         }
 
         /// <summary>

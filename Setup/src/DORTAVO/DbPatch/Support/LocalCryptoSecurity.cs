@@ -69,9 +69,7 @@ namespace DORTAVO.DbPatch.Support {
 
             using SHA1CryptoServiceProvider sha = new SHA1CryptoServiceProvider();
 
-            byte[] hash = sha.ComputeHash(encoding.GetBytes(text));
-
-            return hash;
+            return sha.ComputeHash(encoding.GetBytes(text));
         }
 
         public static string Encrypt(string StringData, string Password) {

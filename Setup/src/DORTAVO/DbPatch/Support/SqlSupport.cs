@@ -235,8 +235,7 @@ namespace DORTAVO.DbPatch.Support {
             SqlDbType type = SqlDbType.Variant;
 
             try {
-                object r = Enum.Parse(typeof(SqlDbType), typeName, true);
-                type = (SqlDbType)r;
+                type = (SqlDbType)Enum.Parse(typeof(SqlDbType), typeName, true);
             } catch (Exception) {
 
             }

@@ -110,7 +110,6 @@ namespace DORTAVO.Installer.InstallService
         private void CreateInstallerObject()
         {
             Assembly assem = Assembly.GetExecutingAssembly();
-            string Path = System.IO.Path.GetDirectoryName(assem.Location);
             if (File.Exists(System.IO.Path.GetDirectoryName(assem.Location) + "\\" + Msg.Object_XmlFileName))
             {
                 try
@@ -182,9 +181,7 @@ namespace DORTAVO.Installer.InstallService
             }
             catch
             {
-                if (installer.TargetType == InstallTargetType.UI) {
-                    if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
-                }
+                if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 this.isSuccess = false;
                 return String.Empty;
             }
@@ -578,10 +575,7 @@ namespace DORTAVO.Installer.InstallService
             }
             catch
             {
-                if (installer.TargetType == InstallTargetType.UI)
-                {
-                    if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
-                }
+                if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 this.isSuccess = false;
             }
         }
@@ -630,10 +624,7 @@ namespace DORTAVO.Installer.InstallService
             }
             catch
             {
-                if (installer.TargetType == InstallTargetType.UI)
-                {
-                    if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
-                }
+                if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 RollbackStarted(count, EventArgs.Empty);
                 RollbackTempFiles();
                 this.isSuccess = false;
@@ -676,10 +667,7 @@ namespace DORTAVO.Installer.InstallService
             }
             catch
             {
-                if (installer.TargetType == InstallTargetType.UI)
-                {
-                    if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
-                }
+                if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 this.isSuccess = false;
             }
         }
@@ -787,10 +775,7 @@ namespace DORTAVO.Installer.InstallService
                 }
                 catch
                 {
-                    if (installer.TargetType == InstallTargetType.UI)
-                    {
-                        if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
-                    }
+                    if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
                     this.isSuccess = false;
                     return;
                 }
@@ -854,10 +839,7 @@ namespace DORTAVO.Installer.InstallService
             }
             catch
             {
-                if (installer.TargetType == InstallTargetType.UI)
-                {
-                    if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
-                }
+                if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 RollbackStarted(count, EventArgs.Empty);
                 RollbackTempFiles();
                 this.isSuccess = false;
@@ -889,10 +871,7 @@ namespace DORTAVO.Installer.InstallService
             }
             catch
             {
-                if (installer.TargetType == InstallTargetType.UI)
-                {
-                    if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
-                }
+                if (installer.TargetType == InstallTargetType.UI) { MessageBox.Show(Msg.Message_Install_NoRemote, Msg.Caption_Error, MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 this.isSuccess = false;
             }
         }

@@ -557,8 +557,7 @@ namespace DORTAVO.Windows.Forms
 		{
 			// Truncates toward zero, e.g. 2 of 3 gives 66; a MaxValue of 0 with Value 0 gives NaN,
 			// cast to an undefined int.
-			int tempPoint = (int)(( (double)Value / (double)MaxValue ) * 100);
-			return tempPoint;
+			return (int)(( (double)Value / (double)MaxValue ) * 100);
 		}
 		#endregion
 

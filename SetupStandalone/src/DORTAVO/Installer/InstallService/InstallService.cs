@@ -164,7 +164,6 @@ namespace DORTAVO.Installer.InstallService
         private void CreateInstallerObject()
         {
             Assembly exeAssembly = Assembly.GetExecutingAssembly();
-            string exeDir = Path.GetDirectoryName(exeAssembly.Location);
 
             if (File.Exists(Path.GetDirectoryName(exeAssembly.Location) + "\\" + Msg.Object_XmlFileName))
             {
