@@ -8,8 +8,7 @@ namespace DORTAVO.Installer
     public static class InstallErrorCode
     {
         /// <summary>
-        /// SetInstallSuccess writes 0 directly rather than reading this field, so the two must stay
-        /// equal.
+        /// The ErrorCode that SetInstallSuccess writes.
         /// </summary>
         public static readonly int INSTALL_SUCCESS = 0;
         //   +------+----------------+

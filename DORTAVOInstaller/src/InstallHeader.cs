@@ -379,7 +379,7 @@ namespace DORTAVO.Installer
         public void SetInstallSuccess()
         {
             RegistryKey targetKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\" + this.RegistryRoot, true);
-            targetKey.SetValue("ErrorCode", 0);
+            targetKey.SetValue("ErrorCode", InstallErrorCode.INSTALL_SUCCESS);
             targetKey.SetValue("ErrorMessage", "");
             targetKey.SetValue("PackageCode", "");
             targetKey.Close();

@@ -8,6 +8,7 @@ using System.Threading;
 using Common = DORTAVO.Common;
 using InstallService = DORTAVO.Installer.InstallService;
 using InstallErrorCode = DORTAVO.Installer.InstallErrorCode;
+using InstallTargetType = DORTAVO.Installer.InstallTargetType;
 
 namespace DORTAVO.Windows.Forms
 {
@@ -678,7 +679,7 @@ namespace DORTAVO.Windows.Forms
 			if( this.installService.IsSuccess )
 			{
 				// The success log is written only when all stages succeeded.
-				Remoting.ServiceFactory.GetInstance().GetRemoteService().SetInstallerLog(this.installService.Installer.RegistryRoot, 0, string.Empty, string.Empty, true );
+				Remoting.ServiceFactory.GetInstance().GetRemoteService().SetInstallerLog(this.installService.Installer.RegistryRoot, InstallErrorCode.INSTALL_SUCCESS, string.Empty, string.Empty, true );
 				this.EndNotifyIcon( this.icnInstallDone );
 				this.EndJobStatus( Common.Msg.Caption_UpdateComplete );
 			}
@@ -711,8 +712,8 @@ namespace DORTAVO.Windows.Forms
 		{
 			this.HideNotifyIcon();
 
-			// The product is restarted only for TargetType 0.
-			if( this.installService.Installer.TargetType == 0 ) 
+			// The product is restarted only for the client product (TargetType UI).
+			if( this.installService.Installer.TargetType == InstallTargetType.UI ) 
 			{
 				this.StartPMCProcess();
 			}

@@ -7,6 +7,7 @@ using System.ServiceProcess;
 using System.Threading;
 using DORTAVO.Common;
 using DORTAVO.Data;
+using DORTAVO.ESF;
 using DORTAVO.Installer.InstallService;
 
 namespace DORTAVO.Windows.Forms
@@ -667,7 +668,7 @@ namespace DORTAVO.Windows.Forms
             HideNotifyIcon();
 
             // PMCだけは終了後ショートカット先を実行する
-            if (installService.Installer.TargetType == 0)
+            if (installService.Installer.TargetType == TargetType.NORMAL)
             {
                 StartPMCProcess();
             }
