@@ -218,19 +218,19 @@ namespace DORTAVO.Remoting
         /// レジストリに記述する - int型
         /// </summary>
         /// <param name="targetProductInfo">プロダクト情報</param>
-        /// <param name="regsitryKey">キー</param>
+        /// <param name="registryKey">キー</param>
         /// <param name="registryValue">値</param>
         /// <returns></returns>
-        int SetRegistryInfo(RegistryTargetProductInfo targetProductInfo, string regsitryKey, int registryValue);
+        int SetRegistryInfo(RegistryTargetProductInfo targetProductInfo, string registryKey, int registryValue);
 
         /// <summary>
         /// レジストリに記述する - string型
         /// </summary>
         /// <param name="targetProductInfo">プロダクト情報</param>
-        /// <param name="regsitryKey">キー</param>
+        /// <param name="registryKey">キー</param>
         /// <param name="registryValue">値</param>
         /// <returns></returns>
-        int SetRegistryInfo(RegistryTargetProductInfo targetProductInfo, string regsitryKey, string registryValue);
+        int SetRegistryInfo(RegistryTargetProductInfo targetProductInfo, string registryKey, string registryValue);
 
         /// <summary>
         /// プロダクトが起動したことを登録する

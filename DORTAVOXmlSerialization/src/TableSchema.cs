@@ -13,7 +13,7 @@ namespace DORTAVO.Xml.Serialization
     {
         private string m_tableName;
         private string m_tableID;
-        private List<ColumnSchema> m_columnShcemaList;
+        private List<ColumnSchema> m_columnSchemaList;
 
         public TableSchema() { }
         public TableSchema(string TableName, string TableID, List<ColumnSchema> ColumnSchemaList)
@@ -35,8 +35,8 @@ namespace DORTAVO.Xml.Serialization
         }
         public List<ColumnSchema> ColumnSchemaList
         {
-            get { return m_columnShcemaList; }
-            set { m_columnShcemaList = value; }
+            get { return m_columnSchemaList; }
+            set { m_columnSchemaList = value; }
         }
 
         /// <summary>

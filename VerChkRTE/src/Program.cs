@@ -31,17 +31,17 @@ namespace VerChkRTE
         }
         private static bool IsIllegalRTM(string drvPkgVersion)
         {
-            bool isIlegal = false;
+            bool isIllegal = false;
             try
             {
                 // A missing or unparsable driver package version makes the Version constructor
                 // throw, which leaves the result false, so an unknown driver alone never triggers
                 // the fix; "7.100" itself counts as outdated.
-                isIlegal = new Version(drvPkgVersion) <= new Version("7.100");
+                isIllegal = new Version(drvPkgVersion) <= new Version("7.100");
             }
             catch
             { /* void */ }
-            return isIlegal;
+            return isIllegal;
         }
         static int Main(string[] args)
         {

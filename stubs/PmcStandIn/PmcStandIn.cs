@@ -91,8 +91,8 @@ namespace PmcStandIn
         public int SetData(string AccessTicket, string[] Key, object[] Data) => throw new NotImplementedException();
         public int ReleaseData(string AccessTicket, string[] Key) => throw new NotImplementedException();
         public Dictionary<string, object> GetRegistryInfo(RegistryTargetProductInfo targetProductInfo) => throw new NotImplementedException();
-        public int SetRegistryInfo(RegistryTargetProductInfo targetProductInfo, string regsitryKey, int registryValue) => throw new NotImplementedException();
-        public int SetRegistryInfo(RegistryTargetProductInfo targetProductInfo, string regsitryKey, string registryValue) => throw new NotImplementedException();
+        public int SetRegistryInfo(RegistryTargetProductInfo targetProductInfo, string registryKey, int registryValue) => throw new NotImplementedException();
+        public int SetRegistryInfo(RegistryTargetProductInfo targetProductInfo, string registryKey, string registryValue) => throw new NotImplementedException();
         public int ProductStarted(string productCode, int processID) => throw new NotImplementedException();
         public int WriteLog(LogType logType, string message, string moduleName) => throw new NotImplementedException();
         public int WriteLog(Exception exception, LogType logType, string message, string moduleName) => throw new NotImplementedException();

@@ -20,7 +20,7 @@ namespace BlukCopyToSqlServer
 
             char target = '\0';
 
-            bool isDoubleQuet = false;
+            bool isDoubleQuote = false;
             ArrayList returnValues = new ArrayList();
 
             try
@@ -29,7 +29,7 @@ namespace BlukCopyToSqlServer
                 {
                     target = str[i];
 
-                    if (!isDoubleQuet && target == ',')
+                    if (!isDoubleQuote && target == ',')
                     {
                         String getStr = str.Substring(s_col, i - s_col);
                         GetCatString(ref getStr);
@@ -38,11 +38,11 @@ namespace BlukCopyToSqlServer
                     }
                     else if (target == '"')
                     {
-                        isDoubleQuet = !isDoubleQuet;
+                        isDoubleQuote = !isDoubleQuote;
 
-                        if (isDoubleQuet == false && len > (i + 1) && str[i + 1] != ',')
+                        if (isDoubleQuote == false && len > (i + 1) && str[i + 1] != ',')
                         {
-                            isDoubleQuet = true;
+                            isDoubleQuote = true;
                         }
                     }
                 }
@@ -76,7 +76,7 @@ namespace BlukCopyToSqlServer
         {
             int i, len, s_col;
             char target;
-            bool isDoubleQuet = false;
+            bool isDoubleQuote = false;
             bool isEnter = false;
             String tmpStr = "";
 
@@ -105,7 +105,7 @@ namespace BlukCopyToSqlServer
                     {
                         target = str[i];
 
-                        if (!isDoubleQuet && target == ',')
+                        if (!isDoubleQuote && target == ',')
                         {
                             getCatStr = str.Substring(s_col, i - s_col);
                             getCatStr = tmpStr + getCatStr;
@@ -118,16 +118,16 @@ namespace BlukCopyToSqlServer
                         }
                         else if (target == '"')
                         {
-                            isDoubleQuet = !isDoubleQuet;
+                            isDoubleQuote = !isDoubleQuote;
 
-                            if (isDoubleQuet == false && len > (i + 1) && str[i + 1] != ',')
+                            if (isDoubleQuote == false && len > (i + 1) && str[i + 1] != ',')
                             {
-                                isDoubleQuet = true;
+                                isDoubleQuote = true;
                             }
                         }
                     }
 
-                    if (isDoubleQuet)
+                    if (isDoubleQuote)
                     {
                         endD = str.Substring(s_col, i - s_col);
 
@@ -167,7 +167,7 @@ namespace BlukCopyToSqlServer
                         rowIndex++;
                         returnValues.Add(new List<String>());
 
-                        isDoubleQuet = false;
+                        isDoubleQuote = false;
                         tmpStr = "";
                         isEnter = false;
                     }

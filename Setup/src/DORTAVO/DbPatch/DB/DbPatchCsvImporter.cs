@@ -511,14 +511,14 @@ namespace DORTAVO.DbPatch.DB
         {
             // Only primary-key columns appear in WHERE; a table with no primary key builds "WHERE
             // ;", which fails when executed.
-            ColumnSchema[] columList = GetWhereColumnsForDelete(schema);
-            string delStatement = CreateDeleteScript(schema.TableID, columList);
+            ColumnSchema[] columnList = GetWhereColumnsForDelete(schema);
+            string delStatement = CreateDeleteScript(schema.TableID, columnList);
             long deletedRec = 0;
 
             string searchPattern = CreateSearchPattern(CsvFileExt);
             foreach (FileInfo file in folder.GetFiles(searchPattern))
             {
-                SqlParameter[][] parameters = ReadCsvFile(file, columList);
+                SqlParameter[][] parameters = ReadCsvFile(file, columnList);
                 // An empty update statement is passed because SqlException 2627 cannot come from a
                 // DELETE.
                 long rec = ExecuteSqlStatement(delStatement, string.Empty, parameters, conn, tran);
@@ -545,9 +545,9 @@ namespace DORTAVO.DbPatch.DB
         /// <param name="index">プログレスバーのインデックス</param>
         private void InsertDatabaseRecords(TableSchema schema, DirectoryInfo folder, DbEncryptionKey key, SqlConnection conn, SqlTransaction tran, ref int index)
         {
-            ColumnSchema[] columList = schema.ColumnSchemaList.ToArray();
-            string insStatement = CreateInsertScript(schema.TableID, columList, key.Name);
-            string updStatement = CreateUpdateScript(schema.TableID, columList, key.Name);
+            ColumnSchema[] columnList = schema.ColumnSchemaList.ToArray();
+            string insStatement = CreateInsertScript(schema.TableID, columnList, key.Name);
+            string updStatement = CreateUpdateScript(schema.TableID, columnList, key.Name);
             string insUpdStatement = string.Empty;
             string updUpdStatement = string.Empty;
             // Encryption wrapping needs both name and password; without them encryptbykey would
@@ -557,7 +557,7 @@ namespace DORTAVO.DbPatch.DB
                 insUpdStatement = AppendEncryptionStatements(insStatement, key.Name, key.Password);
                 updUpdStatement = AppendEncryptionStatements(updStatement, key.Name, key.Password);
             }
-            else if (Array.Exists(columList, column => column.m_isEncrypted))
+            else if (Array.Exists(columnList, column => column.m_isEncrypted))
             {
                 throw new DbPatchException(ErrorCode.PatchTableSchemaInsertFailed, string.Format(ERR_ENCRYPTION_KEY_NOT_FOUND_F, schema.TableID));
             }
@@ -572,7 +572,7 @@ namespace DORTAVO.DbPatch.DB
             string searchPattern = CreateSearchPattern(CsvFileExt);
             foreach (FileInfo file in folder.GetFiles(searchPattern))
             {
-                SqlParameter[][] parameters = ReadCsvFile(file, columList);
+                SqlParameter[][] parameters = ReadCsvFile(file, columnList);
                 // Every row is tried as INSERT first; on a unique-constraint violation the UPDATE
                 // runs with the same parameters.
                 long rec = ExecuteSqlStatement(insUpdStatement, updUpdStatement, parameters, conn, tran);
@@ -810,11 +810,11 @@ namespace DORTAVO.DbPatch.DB
                     columns.Add(CreateColumnSchema(column));
                 }
             }
-            ColumnSchema[] columList = columns.ToArray();
+            ColumnSchema[] columnList = columns.ToArray();
             columns.Clear();
             columns = null;
 
-            return columList;
+            return columnList;
         }
 
         /// <summary>
@@ -826,26 +826,26 @@ namespace DORTAVO.DbPatch.DB
         /// <returns>DELETE SQL 文</returns>
         private string CreateDeleteScript(string tableName, ColumnSchema[] columnList)
         {
-            StringBuilder columnSoeces = new StringBuilder();
+            StringBuilder columnSources = new StringBuilder();
 
             //指定された列情報から WHERE 句用の文字列を作成
             foreach (ColumnSchema column in columnList)
             {
-                if (columnSoeces.Length > 0)
+                if (columnSources.Length > 0)
                 {
-                    columnSoeces.Append(" AND ");
+                    columnSources.Append(" AND ");
                 }
 
                 // The bracketed name is the column reference and the stripped name is the
                 // parameter; both must come from the same m_columnID.
-                columnSoeces.AppendFormat("({0}=@{1})", SqlSupport.AppendBrakets(column.m_columnID), SqlSupport.DiscardBrackets(column.m_columnID));
+                columnSources.AppendFormat("({0}=@{1})", SqlSupport.AppendBrackets(column.m_columnID), SqlSupport.DiscardBrackets(column.m_columnID));
             }
 
             //文字列のフォーマット
-            string script = string.Format("DELETE FROM {0} WHERE {1};", SqlSupport.AppendBrakets(tableName), columnSoeces.ToString());
+            string script = string.Format("DELETE FROM {0} WHERE {1};", SqlSupport.AppendBrackets(tableName), columnSources.ToString());
 
-            columnSoeces.Remove(0, columnSoeces.Length);
-            columnSoeces = null;
+            columnSources.Remove(0, columnSources.Length);
+            columnSources = null;
 
             return script;
         }
@@ -860,42 +860,42 @@ namespace DORTAVO.DbPatch.DB
         /// <returns>INSERT SQL 文</returns>
         private string CreateInsertScript(string tableName, ColumnSchema[] columnList, string tableEncryptKey)
         {
-            StringBuilder columnSoeces = new StringBuilder();
-            StringBuilder valueSoeces = new StringBuilder();
+            StringBuilder columnSources = new StringBuilder();
+            StringBuilder valueSources = new StringBuilder();
 
             //指定された列情報から列用とパラメータ用の文字列を作成
             foreach (ColumnSchema column in columnList)
             {
-                if (columnSoeces.Length > 0)
+                if (columnSources.Length > 0)
                 {
-                    columnSoeces.Append(",");
+                    columnSources.Append(",");
                 }
-                columnSoeces.Append(SqlSupport.AppendBrakets(column.m_columnID));
+                columnSources.Append(SqlSupport.AppendBrackets(column.m_columnID));
 
-                if (valueSoeces.Length > 0)
+                if (valueSources.Length > 0)
                 {
-                    valueSoeces.Append(",");
+                    valueSources.Append(",");
                 }
                 //暗号化設定のされている列の場合は暗号化用の文字列に変換する
                 if (column.m_isEncrypted)
                 {
                     // The key name is inside a string literal, so only quote escaping is applied
                     // here.
-                    valueSoeces.AppendFormat("encryptbykey(key_guid('{0}'), @{1})", EscapeSqlLiteral(tableEncryptKey), SqlSupport.DiscardBrackets(column.m_columnID));
+                    valueSources.AppendFormat("encryptbykey(key_guid('{0}'), @{1})", EscapeSqlLiteral(tableEncryptKey), SqlSupport.DiscardBrackets(column.m_columnID));
                 }
                 else
                 {
-                    valueSoeces.AppendFormat("@{0}", SqlSupport.DiscardBrackets(column.m_columnID));
+                    valueSources.AppendFormat("@{0}", SqlSupport.DiscardBrackets(column.m_columnID));
                 }
             }
 
             //文字列のフォーマット
-            string script = string.Format("INSERT INTO {0} ({1}) VALUES ({2});", SqlSupport.AppendBrakets(tableName), columnSoeces.ToString(), valueSoeces.ToString());
+            string script = string.Format("INSERT INTO {0} ({1}) VALUES ({2});", SqlSupport.AppendBrackets(tableName), columnSources.ToString(), valueSources.ToString());
 
-            columnSoeces.Remove(0, columnSoeces.Length);
-            columnSoeces = null;
-            valueSoeces.Remove(0, valueSoeces.Length);
-            valueSoeces = null;
+            columnSources.Remove(0, columnSources.Length);
+            columnSources = null;
+            valueSources.Remove(0, valueSources.Length);
+            valueSources = null;
 
             return script;
         }
@@ -910,8 +910,8 @@ namespace DORTAVO.DbPatch.DB
         /// <returns>UPDATE SQL 文</returns>
         private string CreateUpdateScript(string tableName, ColumnSchema[] columnList, string tableEncryptKey)
         {
-            StringBuilder columnSoeces = new StringBuilder();
-            StringBuilder whereSoeces = new StringBuilder();
+            StringBuilder columnSources = new StringBuilder();
+            StringBuilder whereSources = new StringBuilder();
 
             //指定された列情報から列用とパラメータ用の文字列を作成
             foreach (ColumnSchema column in columnList)
@@ -919,55 +919,55 @@ namespace DORTAVO.DbPatch.DB
                 //主キーの場合は WHERE 句用の文字列に追加
                 if (column.m_isPrimaryKey)
                 {
-                    if (whereSoeces.Length > 0)
+                    if (whereSources.Length > 0)
                     {
-                        whereSoeces.Append(" AND ");
+                        whereSources.Append(" AND ");
                     }
-                    whereSoeces.Append(SqlSupport.AppendBrakets(column.m_columnID));
-                    whereSoeces.Append("=");
+                    whereSources.Append(SqlSupport.AppendBrackets(column.m_columnID));
+                    whereSources.Append("=");
                     //暗号化設定のされている列の場合は暗号化用の文字列に変換する
                     if (column.m_isEncrypted)
                     {
-                        whereSoeces.AppendFormat("encryptbykey(key_guid('{0}'), @{1})", EscapeSqlLiteral(tableEncryptKey), SqlSupport.DiscardBrackets(column.m_columnID));
+                        whereSources.AppendFormat("encryptbykey(key_guid('{0}'), @{1})", EscapeSqlLiteral(tableEncryptKey), SqlSupport.DiscardBrackets(column.m_columnID));
                     }
                     else
                     {
-                        whereSoeces.AppendFormat("@{0}", SqlSupport.DiscardBrackets(column.m_columnID));
+                        whereSources.AppendFormat("@{0}", SqlSupport.DiscardBrackets(column.m_columnID));
                     }
                 }
                 else
                 {
-                    if (columnSoeces.Length > 0)
+                    if (columnSources.Length > 0)
                     {
-                        columnSoeces.Append(",");
+                        columnSources.Append(",");
                     }
-                    columnSoeces.Append(SqlSupport.AppendBrakets(column.m_columnID));
-                    columnSoeces.Append("=");
+                    columnSources.Append(SqlSupport.AppendBrackets(column.m_columnID));
+                    columnSources.Append("=");
                     //暗号化設定のされている列の場合は暗号化用の文字列に変換する
                     if (column.m_isEncrypted)
                     {
-                        columnSoeces.AppendFormat("encryptbykey(key_guid('{0}'), @{1})", EscapeSqlLiteral(tableEncryptKey), SqlSupport.DiscardBrackets(column.m_columnID));
+                        columnSources.AppendFormat("encryptbykey(key_guid('{0}'), @{1})", EscapeSqlLiteral(tableEncryptKey), SqlSupport.DiscardBrackets(column.m_columnID));
                     }
                     else
                     {
-                        columnSoeces.AppendFormat("@{0}", SqlSupport.DiscardBrackets(column.m_columnID));
+                        columnSources.AppendFormat("@{0}", SqlSupport.DiscardBrackets(column.m_columnID));
                     }
                 }
             }
 
             //主キーだけのテーブルは、主キー列を自身の値のままにする
-            if (columnSoeces.Length == 0 && columnList.Length > 0)
+            if (columnSources.Length == 0 && columnList.Length > 0)
             {
-                columnSoeces.AppendFormat("{0}={0}", SqlSupport.AppendBrakets(columnList[0].m_columnID));
+                columnSources.AppendFormat("{0}={0}", SqlSupport.AppendBrackets(columnList[0].m_columnID));
             }
 
             //文字列のフォーマット
-            string script = string.Format("UPDATE {0} SET {1} WHERE {2};", SqlSupport.AppendBrakets(tableName), columnSoeces.ToString(), whereSoeces.ToString());
+            string script = string.Format("UPDATE {0} SET {1} WHERE {2};", SqlSupport.AppendBrackets(tableName), columnSources.ToString(), whereSources.ToString());
 
-            columnSoeces.Remove(0, columnSoeces.Length);
-            columnSoeces = null;
-            whereSoeces.Remove(0, whereSoeces.Length);
-            whereSoeces = null;
+            columnSources.Remove(0, columnSources.Length);
+            columnSources = null;
+            whereSources.Remove(0, whereSources.Length);
+            whereSources = null;
 
             return script;
         }

@@ -207,7 +207,7 @@ namespace DORTAVO.DbPatch.DB
 
         #endregion
 
-        #region PRIVTATE メソッド
+        #region PRIVATE メソッド
 
         /// <summary>
         /// ファイルの検索に使用する文字パターンを、指定した拡張子から作成する

@@ -338,7 +338,7 @@ namespace DORTAVO.DbPatch.Support {
         /// </summary>
         /// <param name="data">処理対象の文字列</param>
         /// <returns>角括弧で囲んだ文字列</returns>
-        public static string AppendBrakets(string data) {
+        public static string AppendBrackets(string data) {
             return AddEnclosure(data, '[', ']');
         }
 

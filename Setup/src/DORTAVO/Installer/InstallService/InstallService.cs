@@ -855,17 +855,17 @@ namespace DORTAVO.Installer.InstallService
                 foreach (RegistrySource registry in installer.InstallSource.RegistrySource)
                 {
                     string strKey = "SOFTWARE\\\\" + installer.RegistryRoot + registry.TargetKey;
-                    bool isMemb = false;
+                    bool isDWORD = false;
 
                     // Only DWord values are flagged to SetKeyValue. Every other type goes through
                     // with the flag false.
                     if (registry.RVType == RVType.DWORD)
                     {
-                        isMemb = true;
+                        isDWORD = true;
                     }
                     // The key path uses the same "SOFTWARE\\\\" prefix as GetProductRootPath, so
                     // values land under the product's registry root.
-                    ServiceFactory.GetInstance().GetRemoteService().SetKeyValue(strKey, registry.Name, registry.Data, isMemb, registry.OverWrite);
+                    ServiceFactory.GetInstance().GetRemoteService().SetKeyValue(strKey, registry.Name, registry.Data, isDWORD, registry.OverWrite);
                     UpdateArrived(count++, EventArgs.Empty);
                 }
             }

@@ -66,7 +66,7 @@ namespace DORTAVO.Windows.Forms
 			this.SetInstallerService();
 
 			// When the install service fails to initialise, the display, icons and tray setup are
-			// skipped and Form1_Load exits the application instead.
+			// skipped and SetupLogicForm_Load exits the application instead.
 			if( this.installService.IsSuccess )
 			{
 				this.SetCustomDisplayForm();
@@ -315,7 +315,7 @@ namespace DORTAVO.Windows.Forms
 			this.ShowInTaskbar = false;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
 			this.Text = "アップデート";
-			this.Load += new System.EventHandler(this.Form1_Load);
+			this.Load += new System.EventHandler(this.SetupLogicForm_Load);
 			((System.ComponentModel.ISupportInitialize)(this.pbx_Hide)).EndInit();
 			this.pnl_View.ResumeLayout(false);
 			this.ResumeLayout(false);
@@ -333,7 +333,7 @@ namespace DORTAVO.Windows.Forms
 		#endregion
 
 		#region Form Event
-		private void Form1_Load(object sender, EventArgs e)
+		private void SetupLogicForm_Load(object sender, EventArgs e)
 		{
 			if( this.installService.IsSuccess )
 			{
@@ -453,13 +453,13 @@ namespace DORTAVO.Windows.Forms
 		}
 		#endregion
 
-		#region Set and Update PrograssBar of Job
-		private delegate void TempDelegate( int MaximumValue, string Caption );
+		#region Set and Update ProgressBar of Job
+		private delegate void StatusDelegate( int MaximumValue, string Caption );
 		public void SetJobStatus( int MaximumValue, string Caption )
 		{
 			if( this.InvokeRequired )
 			{
-				TempDelegate temp = new TempDelegate( SetJobStatus );
+				StatusDelegate temp = new StatusDelegate( SetJobStatus );
 				this.Invoke( temp, new object[] { MaximumValue, Caption } );
 				return;
 			}
@@ -483,7 +483,7 @@ namespace DORTAVO.Windows.Forms
 		{
 			if( this.InvokeRequired )
 			{
-				TempDelegate temp = new TempDelegate( SetRollbackStatus );
+				StatusDelegate temp = new StatusDelegate( SetRollbackStatus );
 				this.Invoke( temp, new object[] { StoppedPoint, Caption } );
 				return;
 			}
@@ -493,12 +493,12 @@ namespace DORTAVO.Windows.Forms
 			this.lbl_JobStatus.Text = Caption;
 		}
 
-		private delegate void TempDelegate2( int Value );
+		private delegate void ValueDelegate( int Value );
 		private void UpdateJobStatus( int Value )
 		{
 			if( this.InvokeRequired )
 			{
-				TempDelegate2 temp = new TempDelegate2( UpdateJobStatus );
+				ValueDelegate temp = new ValueDelegate( UpdateJobStatus );
 				this.Invoke( temp, new object[] { Value } );
 				return;
 			}
@@ -512,7 +512,7 @@ namespace DORTAVO.Windows.Forms
 		{
 			if( this.InvokeRequired )
 			{
-				TempDelegate2 temp = new TempDelegate2( DecreaseJobStatus );
+				ValueDelegate temp = new ValueDelegate( DecreaseJobStatus );
 				this.Invoke( temp, new object[] { Value } );
 				return;
 			}
@@ -529,12 +529,12 @@ namespace DORTAVO.Windows.Forms
 		}
 
 		
-		private delegate void TempDelegate3( string Caption );
+		private delegate void CaptionDelegate( string Caption );
 		private void EndJobStatus( string Caption )
 		{
 			if( this.InvokeRequired )
 			{
-				TempDelegate3 temp = new TempDelegate3( EndJobStatus );
+				CaptionDelegate temp = new CaptionDelegate( EndJobStatus );
 				this.Invoke( temp, new object[] { Caption } );
 				return;
 			}
@@ -562,12 +562,12 @@ namespace DORTAVO.Windows.Forms
 		}
 		#endregion
 
-		#region Set and Update PrograssBar of Total
+		#region Set and Update ProgressBar of Total
 		private void UpdateTotalStatus( int Value )
 		{
 			if( this.InvokeRequired )
 			{
-				TempDelegate2 temp = new TempDelegate2( UpdateTotalStatus );
+				ValueDelegate temp = new ValueDelegate( UpdateTotalStatus );
 				this.Invoke( temp, new object[] { Value } );
 				return;
 			}

@@ -306,7 +306,7 @@ namespace DORTAVO.Windows.Forms
             this.ShowInTaskbar = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "アップデート";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.SetupLogicForm_Load);
             ((System.ComponentModel.ISupportInitialize)(this.pbx_Hide)).EndInit();
             this.pnl_View.ResumeLayout(false);
             this.ResumeLayout(false);
@@ -328,7 +328,7 @@ namespace DORTAVO.Windows.Forms
         /// <summary>
         /// 起動する
         /// </summary>
-        private void Form1_Load(object sender, EventArgs e)
+        private void SetupLogicForm_Load(object sender, EventArgs e)
         {
             if (installService.IsSuccess == true)
             {
